@@ -72,7 +72,7 @@ public sealed class GdapAssign
     public async Task<List<(string Id, string Name)>> SecurityGroupsAsync()
     {
         // $count=true is sent along with the securityEnabled and mailEnabled filter.
-        var groups = await _api.GraphListAsync("/groups?$filter=securityEnabled eq true and mailEnabled eq false&$select=id,displayName&$count=true", large: true);
+        var groups = await _api.GraphListAsync("/groups?$filter=securityEnabled eq true and mailEnabled eq false&$select=id,displayName&$count=true", advanced: true);
         // Sorted by name for display, without case, using the current culture.
         return groups.Select(g => (Id: g.Str("id"), Name: g.Str("displayName"))).OrderBy(g => g.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
     }
@@ -205,7 +205,7 @@ public sealed class GdapAssign
 
         var made = await _directory.CreateGroupAsync(NewGroupName,
             "Partner Center (GDAP): may authorize apps such as TenantSupport365 at customers.",
-            "TenantSupport365admins", securityEnabled: false, mailEnabled: false);
+            "TenantSupport365admins", m365: false, privateGroup: false);
         // True tells the assignment that the group is brand new and needs the longer wait.
         return (made, NewGroupName, true);
     }
@@ -316,7 +316,7 @@ public sealed class GdapAssign
         await _api.GraphSendAsync(HttpMethod.Patch, path + "/" + Uri.EscapeDataString(existing.Str("id")), new JsonObject
         {
             ["accessDetails"] = new JsonObject { ["unifiedRoles"] = new JsonArray(roles.Select(r => (JsonNode)new JsonObject { ["roleDefinitionId"] = r }).ToArray()) },
-        }, etag: existing.Str("@odata.etag"));
+        }, ifMatch: existing.Str("@odata.etag"));
         return true;
     }
 
@@ -327,4 +327,7 @@ public sealed class GdapAssign
         "e8611ab8-c189-46e8-94e1-60213ab1f814", // Privileged Role Administrator
         "62e90394-69f5-4237-9190-012177145e10", // Global Administrator
     ];
+
+    /// <summary>Partner Center's refusals that mean it doesn't use the group yet.</summary>
+    private static bool IsWaiting(MicrosoftApiException ex) => throw new NotImplementedException("issue 8");
 }

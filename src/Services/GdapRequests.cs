@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using TenantSupport365.Models;
 using TenantSupport365.Services.Localization;
 using static TenantSupport365.Services.JsonNodeExtensions;
 
@@ -29,6 +28,9 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
     private readonly AuditLog adt = audit;
     private readonly ApiActivity adu = activity;
     private readonly ILogger<GdapRequests> adv = log;
+
+    /// <summary>The extension method as a plain call, as this class reads JSON.</summary>
+    private static string Str(JsonNode? node, string name) => node.Str(name);
 
     /// <summary>The link the customer's Global Administrator opens to approve the request.</summary>
     public static string ApprovalLink(string relationshipId) =>

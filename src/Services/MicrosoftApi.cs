@@ -18,9 +18,9 @@ public sealed partial class MicrosoftApi(
 {
     public const string Graph = "https://graph.microsoft.com/v1.0";
 
-    public Task<JsonNode?> GraphGetAsync(string path, bool eventual = false,
+    public Task<JsonNode?> GraphGetAsync(string path, bool advanced = false,
         CancellationToken ct = default)
-        => SendAsync(HttpMethod.Get, Graph + path, "https://graph.microsoft.com", null, eventual, false, ct);
+        => SendAsync(HttpMethod.Get, Graph + path, "https://graph.microsoft.com", null, advanced, false, ct);
 
     public Task<JsonNode?> GraphSendAsync(HttpMethod method, string path, object? body = null,
         CancellationToken ct = default, string? ifMatch = null)
@@ -29,7 +29,7 @@ public sealed partial class MicrosoftApi(
     /// <summary>Follows @odata.nextLink to the end; the list cap keeps a big
     /// tenant from walking us across every page.</summary>
     public async Task<List<JsonNode>> GraphListAsync(string path, int max = 999,
-        bool eventual = false, CancellationToken ct = default)
+        bool advanced = false, CancellationToken ct = default)
     {
         var items = new List<JsonNode>();
         string? next = Graph + path;
@@ -37,7 +37,7 @@ public sealed partial class MicrosoftApi(
         while (next is not null && items.Count < max)
         {
             var page = await SendAsync(HttpMethod.Get, next, "https://graph.microsoft.com",
-                null, eventual, false, ct);
+                null, advanced, false, ct);
             // A page without a value array adds nothing, and null entries are skipped.
             foreach (var item in page?["value"]?.AsArray() ?? [])
                 if (item is not null) items.Add(item);

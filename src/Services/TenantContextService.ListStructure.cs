@@ -1,4 +1,3 @@
-using TenantSupport365.Configuration;
 
 namespace TenantSupport365.Services;
 

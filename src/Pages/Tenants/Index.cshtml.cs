@@ -13,7 +13,7 @@ public class IndexModel(TenantStore tenants,
                         PermissionRepair repair,
                         GdapRequests requests,
                         GdapWatcher watcher,
-                        ILogger<IndexModel> log) : AppPageModel(directory)
+                        ILogger<IndexModel> log) : AppPageModel
 {
     public IReadOnlyList<TenantEntry> List { get; private set; } = Array.Empty<TenantEntry>();
 

@@ -118,10 +118,11 @@ public class TermsModel(TenantStore tenants, CurrentTenant current, GdapRequests
         return Back(partnerId, null, customer.TenantId);
     }
 
-    /// <summary>The state of a run, for the progress display.</summary>
+    /// <summary>The state of a run, for the progress display. The page script polls this about every 1.5 s until
+    /// finished is true, then loads the result page.</summary>
     public IActionResult OnGetProgress(string partnerId, string job) =>
         jobs.Find(job, partnerId) is not { } j ? NotFound()
-            : new JsonResult(new { percent = j.Finished ? 100 : 50, current = j.Current, error = "", done = j.Finished, stopRequested = j.StopRequested });
+            : new JsonResult(new { finished = j.Finished, text = j.Current, rows = j.Rows.Count });
 
     /// <summary>
     /// The anchor "#c-" plus the tenant id scrolls the list back to that customer's row.

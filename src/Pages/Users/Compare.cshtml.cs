@@ -67,7 +67,7 @@ public class CompareModel : AppPageModel
                 // listed instead of silently counting as equal.
                 var access = await _sharePoint.CompareAccessAsync(First.Upn, Second.Upn, SkippedSites);
                 Sections.Add(new CompareSection("🗂️", Tr.T("SharePoint: sites, libraries and folders"),
-                    access.Select(r => new CompareRow(r.Scope, r.Left, r.Right)).ToList()));
+                    access.Select(r => new CompareRow(r.Where, r.ALevel, r.BLevel)).ToList()));
             }
         });
     }

@@ -260,7 +260,15 @@ public class EditModel : AppPageModel
     /// <summary>Adds and removes licences so the user has exactly the ticked ones among the tenant's licences.</summary>
     public async Task<IActionResult> OnPostLicencesAsync(List<string>? skus)
     {
-        var upn = (await _directory.UserAsync(Id!)).Str("userPrincipalName");
+        var user = await _directory.UserAsync(Id!);
+        var upn = user.Str("userPrincipalName");
+        // The country is read fresh from the directory rather than from the posted form, so a
+        // country typed but not yet saved doesn't count.
+        if (string.IsNullOrWhiteSpace(user.Str("usageLocation")))
+        {
+            FlashError = Tr.T("Fill in the country first: Microsoft won't assign a licence without it.");
+            return RedirectToPage(new { id = Id });
+        }
         var all = await _directory.SkusAsync();
         var current = await _directory.UserSkuIdsAsync(Id!);
         // An empty or missing selection means every known licence the user has will be removed.
