@@ -21,7 +21,7 @@ public sealed class TrayIcon(IHostApplicationLifetime lifetime, PublicAddress ad
         if (!options.Value.ShowTrayIcon) return Task.CompletedTask;
         _thread = new Thread(Run) { IsBackground = true, Name = "Tray icon" };
         // Windows Forms controls and the menu need a single-threaded apartment.
-        _thread.SetApartmentState(ApartmentState.STA);
+        _thread.TrySetApartmentState(ApartmentState.STA);
         _thread.Start();
         return Task.CompletedTask;
     }
