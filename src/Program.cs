@@ -34,7 +34,9 @@ if (!first)
 {
     // Second run (double-click, or the Windows pin) → launch the browser on the running instance, — via the local-access key when there is one — and leave.
     var key = LocalAccess.ReadKey();
-    CaddyHost.OpenBrowser(key != null ? support.PublicUrl + LocalAccess.OpenPath(key) : support.PublicUrl);
+    // Without Caddy the running one answers only on its own port.
+    var site = support.UseCaddy ? support.PublicUrl.TrimEnd('/') : $"http://127.0.0.1:{support.HttpPort}";
+    CaddyHost.OpenBrowser(key != null ? site + LocalAccess.OpenPath(key) : site);
     return;
 }
 

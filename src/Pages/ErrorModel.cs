@@ -16,6 +16,9 @@ public class ErrorModel(ProblemLog problems, CurrentTenant current, ILogger<Erro
 {
     public string? RequestId { get; private set; }
 
+    /// <summary>The reference of the recorded problem, for the page to show.</summary>
+    public string? ProblemId { get; private set; }
+
     /// <summary>Logs the exception that took the page down, with the URL it was on, and records it in the problem log.</summary>
     public void OnGet()
     {
@@ -30,7 +33,10 @@ public class ErrorModel(ProblemLog problems, CurrentTenant current, ILogger<Erro
             // tenant.
             try { tenant = current.Tenant?.Label; } catch (InvalidOperationException) { }
             // Shows the page route when known, else the path, with the path always in brackets.
-            problems.Record("crash", ex.GetType().Name + ": " + ex.Message, $"{feature.RouteValues?["page"] ?? feature.Path} ({feature.Path})", tenant);
+            ProblemId = problems.Record("crash", ex.GetType().Name + ": " + ex.Message, $"{feature.RouteValues?["page"] ?? feature.Path} ({feature.Path})", tenant);
         }
     }
+
+    /// <summary>A failed post is re-run here as a post: recorded the same way.</summary>
+    public void OnPost() => OnGet();
 }
