@@ -87,10 +87,10 @@ public sealed class SharePointService(MicrosoftApi api, AuditLog audit)
                 foreach (var lib in await LibrariesAsync(site.Url))
                 {
                     // A library that inherits gives the same answer as the site row, so only
-                    // libraries with their own permissions get a row and have their folders
-                    // scanned.
-                    if (!lib.UniquePermissions) continue;
-                    await Add($"{site.Name} › {lib.Title}", List(lib.Id));
+                    // libraries with their own permissions get a row; the folders of every
+                    // library are scanned, since a folder can have its own in an inheriting one.
+                    if (lib.UniquePermissions)
+                        await Add($"{site.Name} › {lib.Title}", List(lib.Id));
                     foreach (var item in await UniqueFoldersAsync(site.Url, lib))
                         await Add($"{site.Name} › {lib.Title} › {item.Path}",
                             $"{List(lib.Id)}/items({item.Id})");
