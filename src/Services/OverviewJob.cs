@@ -61,7 +61,7 @@ public sealed class OverviewJobs(
     }
 
     /// <summary>Starts one run; while one of its kind is still going, that one is returned.</summary>
-    public OverviewJob Start(string kind, Func<IServiceProvider, TenantEntry, Task<object?>> read)
+    public OverviewJob Start(string kind, Func<IServiceProvider, TenantEntry, Task<object>> read)
     {
         // Check and replace aren't atomic, so two calls at the same moment can each start a run;
         // the later one becomes Latest.
