@@ -52,6 +52,9 @@ builder.WebHost.UseUrls(support.UseCaddy ? "http://127.0.0.1:0" : $"http://127.0
 builder.Services.Configure<ForwardedHeadersOptions>(o => o.ForwardedHeaders = ForwardedHeaders.XForwardedProto);
 
 builder.Services.AddHttpContextAccessor();
+// Microsoft's hosts go to TenantSupport:MicrosoftAt when that is set (the stand-in), on every client.
+builder.Services.AddTransient<MicrosoftAtHandler>();
+builder.Services.ConfigureHttpClientDefaults(b => b.AddHttpMessageHandler<MicrosoftAtHandler>());
 builder.Services.AddHttpClient(); // the default client, for outgoing requests
 // The client for Microsoft's APIs.
 builder.Services.AddHttpClient("microsoft", c => c.Timeout = TimeSpan.FromSeconds(60));

@@ -328,6 +328,10 @@ public sealed class GdapAssign
         "62e90394-69f5-4237-9190-012177145e10", // Global Administrator
     ];
 
-    /// <summary>Partner Center's refusals that mean it doesn't use the group yet.</summary>
-    private static bool IsWaiting(MicrosoftApiException ex) => throw new NotImplementedException("issue 8");
+    /// <summary>Partner Center's refusals that mean it doesn't use the group yet: the group given as access container
+    /// isn't known to it (yet), answered as a bad request or as not found.</summary>
+    public static bool IsWaiting(MicrosoftApiException ex) =>
+        ex.Status is HttpStatusCode.BadRequest or HttpStatusCode.NotFound
+        && (ex.Message.Contains("accessContainer", StringComparison.OrdinalIgnoreCase)
+            || ex.Message.Contains("security group", StringComparison.OrdinalIgnoreCase));
 }

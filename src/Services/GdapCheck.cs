@@ -36,6 +36,18 @@ public sealed class GdapCheck(MicrosoftApi api)
 			"e8611ab8-c189-46e8-94e1-60213ab1f814" => Tr.T("Privileged Role Administrator"),
 			"158c047a-c907-4556-b7ef-446551a6b5f7" => Tr.T("Cloud Application Administrator"),
 			"9b895d92-2cd3-44c7-9d02-a6ac2d5ea5c3" => Tr.T("Application Administrator"),
+			// The other roles a request asks for by default, so the page and the e-mail can name them.
+			"fe930be7-5e62-47db-91af-98c3a49a38b1" => Tr.T("User Administrator"),
+			"fdd7a751-b60b-444a-984c-02652fe8fa1c" => Tr.T("Groups Administrator"),
+			"c4e39bd9-1100-46d3-8c65-fb160da0071f" => Tr.T("Authentication Administrator"),
+			"4d6ac14f-3453-41d0-bef9-a3e0c569773a" => Tr.T("License Administrator"),
+			"29232cdf-9323-42fd-ade2-1d097af3e4de" => Tr.T("Exchange Administrator"),
+			"f28a1f50-f6e7-4571-818b-6a12f2af6b6c" => Tr.T("SharePoint Administrator"),
+			"69091246-20e8-4a56-aa4d-066075b2a7a8" => Tr.T("Teams Administrator"),
+			"f2ef992c-3afb-46b9-b7cf-a126ee74c451" => Tr.T("Global Reader"),
+			"88d8e3e3-8f55-4a1e-953a-9b9898b8876b" => Tr.T("Directory Readers"),
+			"729827e3-9c14-49f7-bb1b-9608f156bbb8" => Tr.T("Helpdesk Administrator"),
+			"7be44c8a-adaf-4e2a-84d6-ab2649e08a13" => Tr.T("Privileged Authentication Administrator"),
 			var rest => rest,
 		};
 

@@ -23,7 +23,7 @@ public sealed class GdapJobs(IServiceScopeFactory scopes, ILogger<GdapJobs> log)
 	/// <see cref="Find"/> looks the job up by id; <see cref="Running"/> shows an existing one to a
 	/// reloaded tab.
 	/// </summary>
-	public GroupRoleJob Start(string partnerId, IReadOnlyList<TenantEntry> customers, string groupId) =>
+	public GroupRoleJob Start(string partnerId, IReadOnlyList<TenantEntry> customers, string? groupId) =>
 		Start(partnerId, customers.Count, "role", (services, job) =>
 			services.GetRequiredService<GdapAssign>().GiveRoleToAllAsync(customers, groupId, job));
 

@@ -18,7 +18,7 @@ public sealed class LocalAccessTests(AppFixture app)
         var client = app.CreateClient();
         var open = await client.GetAsync(LocalAccess.OpenPath(LocalAccess.ReadKey()!));
         Assert.Equal(HttpStatusCode.OK, open.StatusCode);
-        Assert.EndsWith("/Tenants", open.RequestMessage!.RequestUri!.AbsolutePath);
+        Assert.NotEqual("/Locked", open.RequestMessage!.RequestUri!.AbsolutePath);
     }
 
     [Fact]

@@ -1,6 +1,5 @@
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.RazorPages;
+using Microsoft.Extensions.DependencyInjection;
 using TenantSupport365.Services;
 using static TenantSupport365.Services.Localization.Tr;
 
@@ -10,22 +9,19 @@ namespace TenantSupport365.Pages.Tenants;
 /// GDAP for your customers. A GDAP request is made in your own Partner Center
 /// and is approved by the customer; until then nothing at the customer changes.
 /// </summary>
-[Authorize(Roles = nameof(Role.Operator))]
-public class GdapModel(Gdap gdap, GdapWatcher watcher, TenantTrack track, TenantRegistry registry) : PageModel
+public class GdapModel(TenantStore tenants, CurrentTenant current, GdapRequests requests, GdapAssign assign,
+    GdapJobs jobs, GdapWatcher watcher) : AppPageModel
 {
     /// <summary>The Partner Center tenant the page is about.</summary>
     public TenantEntry Partner { get; private set; } = null!;
 
-    /// <summary>The customers: every Partner Center customer, with its GDAP status.</summary>
+    /// <summary>The customers: every Partner Center customer of this partner without working GDAP, with its GDAP status.</summary>
     public IReadOnlyList<TenantEntry> Customers { get; private set; } = [];
 
-    /// <summary>The roles of the ready-made approval e-mails.</summary>
+    /// <summary>The roles a request asks for, by name, as the ready-made approval e-mails name them.</summary>
     public List<string>? Roles { get; private set; }
 
-    /// <summary>The default group, when a GDAP request was made to one: a customer only gets its roles on it.</summary>
-    public string? DefaultGroupName { get; private set; }
-
-    /// <summary>The scheduled watcher: what it finished for the customers since the last visit.</summary>
+    /// <summary>The scheduled watcher: what it finished for the customers today.</summary>
     public IReadOnlyList<GdapWatcher.Finished> Recent { get; private set; } = [];
 
     /// <summary>How many of the current relationships include Global Administrator, which always ends after a while.</summary>
@@ -45,165 +41,157 @@ public class GdapModel(Gdap gdap, GdapWatcher watcher, TenantTrack track, Tenant
     /// <summary>The job, while making GDAP access runs.</summary>
     public GroupRoleJob? Job { get; private set; }
 
-    public Task OnGetAsync() => LoadAsync();
-
-    private async Task LoadAsync()
+    public async Task<IActionResult> OnGetAsync(string? partnerId, string? id)
     {
-        Track();
-        Partner = registry.Current;
-        ViewData["Title"] = T("GDAP for your customers");
-
-        // What the tenant has already done by itself since the last visit.
-        Recent = watcher.TakeRecent(Partner.TenantId);
-
-        var lookup = await gdap.StatusAsync(Partner.TenantId);
-        LookupError = lookup.Error;
-        var byTenant = lookup.Rows.ToDictionary(
-            r => r.Customer.TenantId, StringComparer.OrdinalIgnoreCase);
-
-        // The visible customers: every Partner Center customer, hidden removed.
-        var hidden = registry.RegisteredWho?.HiddenCustomerIds ?? [];
-        var customers = registry.Managed
-            .Where(c => Named(c) && !hidden.Contains(c.TenantId))
-            .OrderByDescending(c => byTenant.ContainsKey(c.TenantId))
-            .ThenBy(c => c.DisplayName).ToList();
-        foreach (var c in customers)
+        if (Find(partnerId) is not { } partner) return RedirectToPage("Index");
+        Partner = partner;
+        Customers = tenants.All().Where(c => c.Via == partner.TenantId && c.GdapState is not null).OrderBy(c => c.Label).ToList();
+        // The given job, or the one still running for this partner, so its result still shows after leaving and coming back.
+        Job = jobs.Find(id, partner.TenantId) ?? (jobs.Running(partner.TenantId) is { Kind: "request" or "finish" } r ? r : null);
+        // What the watcher has done by itself today.
+        Recent = watcher.Recent(partner.TenantId);
+        current.UseForThisRequest(partner.TenantId);
+        try
         {
-            var row = byTenant.GetValueOrDefault(c.TenantId);
-            c.GdapState = row?.State ?? "none";
-            c.GdapRequestId = row?.Id;
-            c.Code = "";
+            var relationships = await requests.RelationshipsAsync();
+            // The ready-made e-mail tells a customer that has been asked which roles, and that the relationship
+            // extends itself by half a year.
+            Roles = GdapRequests.RolesToAsk(relationships).Select(GdapCheck.RoleName).ToList();
+            GlobalAdminLeftOut = GdapRequests.OthersHaveGlobalAdmin(relationships);
+            RolesFromOtherCustomers = GdapRequests.Terms(relationships).Any(t => t.Roles > 0);
+            WithGlobalAdmin = GdapRequests.WithGlobalAdmin(relationships);
+            SecurityGroups = await assign.SecurityGroupsAsync();
         }
-        Customers = customers;
-
-        // The ready-made e-mail tells a customer that has been asked: which
-        // roles and that the relationship extends itself by half a year.
-        Roles = (await gdap.AskRolesAsync(Partner.TenantId)).When(lookup.Error);
-        WithGlobalAdmin = lookup.Rows.Count(r => r.GlobalAdmin);
-
-        var fallback = registry.Current.DefaultRoles;
-        if (Roles is { Count: > 0 })
+        catch (Exception e) when (e is MicrosoftApiException or SignInRequiredException)
         {
-            DefaultGroupName = Partner.DefaultGroupName;
-            GlobalAdminLeftOut = fallback is { Count: > 0 } d && d.Contains("01090000-0000-0000-c000-000000000000");
-
-            // Roles taken from another customer of the tenant: what it carries
-            // that the baseline can't know about.
-            RolesFromOtherCustomers = fallback is null || !fallback.SetEquals(Roles);
+            LookupError = e.Message;
         }
-
-        SecurityGroups = (await gdap.SecurityGroupsAsync(Partner.TenantId)).ToList();
-
-        Job = TenantSupport365.Services.GroupRoleJob.Current(track.Current?.TenantId);
+        return Page();
     }
 
-    public IActionResult OnPostAskAsync()
-        => Run(partnerId => gdap.AskAllAsync(partnerId));
-
-    public async Task<IActionResult> OnPostAskOneAsync(string tenantId)
+    /// <summary>Asks GDAP for every customer without it, or for the one given, as a background job.</summary>
+    public IActionResult OnPostRequest(string partnerId, string? tenantId)
     {
-        Track();
-        var partnerId = registry.RegisteredWho?.TenantId;
-        var customer = registry.Managed.FirstOrDefault(c => string.Equals(c.TenantId, tenantId, StringComparison.OrdinalIgnoreCase));
-        if (partnerId is not null && customer is not null)
-            await gdap.AskOneAsync(partnerId, customer);
-
-        // Back to the customer that came from; only one from this site.
-        var back = Request.Form["returnUrl"].ToString();
-        return Url.IsLocalUrl(back) ? LocalRedirect(back) : RedirectToPage();
-    }
-
-    /// <summary>Hide a customer that no longer is one; show it again on the customer list.</summary>
-    public IActionResult OnPostHideAsync(string tenantId)
-    {
-        Track();
-        var partnerId = registry.RegisteredWho?.TenantId;
-        var customer = registry.Managed.FirstOrDefault(c => string.Equals(c.TenantId, tenantId, StringComparison.OrdinalIgnoreCase));
-        if (partnerId is not null && customer is not null)
-            registry.HideCustomer(partnerId, customer);
-
-        // Back where it came from; only an address on this site.
-        var back = Request.Form["returnUrl"].ToString();
-        return Url.IsLocalUrl(back) ? LocalRedirect(back) : RedirectToPage();
-    }
-
-    public IActionResult OnPostFinishAsync()
-        => Run(Finish);
-
-    private async IAsyncEnumerable<GroupRoleJob.Row> Finish(string partnerId)
-    {
-        var pending = await gdap.PendingAsync(partnerId);
-        await foreach (var row in gdap.FinishAsync(partnerId, pending.Select(p => p.TenantId)))
-            yield return row;
-    }
-
-    /// <summary>Which group is the default group.</summary>
-    public IActionResult OnPostDefaultGroupAsync(string groupId, string? groupName = null)
-    {
-        Track();
-        var partnerId = registry.RegisteredWho?.TenantId;
-        if (partnerId is not null) registry.SetDefaultGroup(partnerId, string.IsNullOrWhiteSpace(groupId) ? null : groupId, groupName);
-        return RedirectToPage();
-    }
-
-    /// <summary>A state-changing run as a background job: the requests run on a
-    /// worker and the page refreshes against its progress; the watcher is paused
-    /// until it is done.</summary>
-    private IActionResult Run(Func<string, IAsyncEnumerable<GroupRoleJob.Row>> go)
-    {
-        Track();
-        var partnerId = registry.RegisteredWho?.TenantId;
-        if (partnerId is null) return RedirectToPage();
-        GroupRoleJob.Start(track.Current?.TenantId ?? partnerId,
-            track.Current?.Label ?? partnerId, go(partnerId));
-        return RedirectToPage();
-    }
-
-    public IActionResult OnPostStopAsync(string id)
-    {
-        if (GroupRoleJob.Get(id) is { } job) job.StopRequested = true;
-        return RedirectToPage();
-    }
-
-    public IActionResult OnGetProgress(string id)
-    {
-        var job = GroupRoleJob.Get(id);
-        return job is null
-            ? new OkObjectResult(new { status = "error", percent = 0, text = T("Unknown job."), current = "", log = new object[0], finished = true })
-            : new OkObjectResult(new { status = "ok", percent = job.Percent, text = T("Customer {0} of {1}", Math.Min(job.Rows.Count + 1, job.Total), job.Total), current = job.Current, log = job.Rows, finished = job.Finished, grouped = false });
-    }
-
-    /// <summary>Asks as a job, so the worker keeps running in the background when the page is left.</summary>
-    public IActionResult OnPostBackgroundAsync()
-    {
-        Track();
-        if (registry.RegisteredWho is not { } partner) return RedirectToPage();
-        var tenant = track.Current;
-
-        GroupRoleJob.Start(tenant?.TenantId ?? partner.TenantId, tenant?.Label ?? partner.Label, Run());
-        return RedirectToPage();
-
-        async IAsyncEnumerable<GroupRoleJob.Row> Run()
+        if (Find(partnerId) is not { } partner) return RedirectToPage("Index");
+        var customers = tenants.All().Where(c => c.Via == partner.TenantId && c.GdapState is "none" or "ended"
+            && (tenantId is null || c.TenantId.Equals(tenantId, StringComparison.OrdinalIgnoreCase))).ToList();
+        var job = jobs.Start(partner.TenantId, customers.Count, "request", async (services, job) =>
         {
-            var withoutGdap = (await gdap.StatusAsync(partner.TenantId)).Rows
-                .Where(r => r.State is "none" or "ended" || r.State == "")
-                .Select(r => r.Customer).ToList();
-            await foreach (var row in gdap.AskAllAsync(partner.TenantId, withoutGdap))
-                yield return row;
-        }
+            var work = services.GetRequiredService<GdapRequests>();
+            await work.EnsureWriteAsync();
+            var relationships = await work.RelationshipsAsync();
+            var roles = GdapRequests.RolesToAsk(relationships);
+            foreach (var customer in customers)
+            {
+                // A stop takes effect only between customers.
+                if (job.StopRequested) { job.Stopped = true; break; }
+                job.Current = customer.Label;
+                try
+                {
+                    var id = await work.RequestAsync(customer, relationships, roles);
+                    job.Add(customer.Label, GroupRoleJob.Outcome.Given, T("Waits for the customer's approval."), GdapRequests.ApprovalLink(id));
+                }
+                catch (MicrosoftApiException e) { job.Add(customer.Label, GroupRoleJob.Outcome.Failed, e.Message); }
+            }
+            job.Current = "";
+        });
+        return Back(partner.TenantId, job.Id);
     }
 
-    /// <summary>Only named things are customers here, not code strings that Partner Center sometimes gives out as a name.</summary>
-    private static bool Named(TenantEntry c)
+    /// <summary>Checks the pending requests: approved customers get their roles on the default group, else on the
+    /// standard group, with you in it.</summary>
+    public IActionResult OnPostFinish(string partnerId)
     {
-        string name = c.DisplayName;
-        return name.Length > 0 && name.Contains(' ') && !name.Contains('{');
+        if (Find(partnerId) is not { } partner) return RedirectToPage("Index");
+        var pending = tenants.All().Where(c => c.Via == partner.TenantId && c.GdapState == "pending").ToList();
+        var job = jobs.Start(partner.TenantId, pending.Count, "finish", async (services, job) =>
+        {
+            var work = services.GetRequiredService<GdapRequests>();
+            var groups = services.GetRequiredService<GdapAssign>();
+            var group = partner.DefaultGroupId is { } groupId
+                ? (groupId, partner.DefaultGroupName ?? groupId, false)
+                : await groups.GroupAsync(null);
+            job.GroupName = group.Item2;
+            var relationships = await work.RelationshipsAsync();
+            foreach (var customer in pending)
+            {
+                if (job.StopRequested) { job.Stopped = true; break; }
+                job.Current = customer.Label;
+                try
+                {
+                    if (await work.FinishAsync(customer, relationships, group))
+                        job.Add(customer.Label, GroupRoleJob.Outcome.Given, T("Approved: the group has its roles."));
+                    else
+                        job.Add(customer.Label, GroupRoleJob.Outcome.Skipped, T("Waits for the customer's approval."));
+                }
+                catch (MicrosoftApiException e) { job.Add(customer.Label, GroupRoleJob.Outcome.Failed, e.Message); }
+            }
+            // You join once, when at least one customer's roles are on the group.
+            if (job.Rows.Any(r => r.Kind == GroupRoleJob.Outcome.Given))
+                await groups.JoinAsync(group.Item1, group.Item2, T("{0} customers", job.Rows.Count));
+            job.Current = "";
+        });
+        return Back(partner.TenantId, job.Id);
     }
 
-    /// <summary>Remembers this visit, like the other pages: the background watcher leaves it alone.</summary>
-    private void Track()
+    /// <summary>Opens the approval link of a customer's pending request in a private window, signed in as the given
+    /// account when it looks like a sign-in name, and remembers that account for the customer.</summary>
+    public IActionResult OnPostApprove(string partnerId, string tenantId, string? account)
     {
-        track.Touch();
-        track.ClearUnreadableTenant();
+        var customer = tenants.Find(tenantId);
+        var requestId = customer?.GdapRequestId;
+        if (requestId is null || customer!.Via != partnerId) return Back(partnerId);
+        account = account?.Trim();
+        var keyed = account is { Length: > 3 and < 256 } && account.Contains('@') && !account.Any(char.IsWhiteSpace);
+        if (keyed && account != customer.AdminAccount) tenants.Update(tenantId, t => t.AdminAccount = account);
+        var link = keyed ? GdapRequests.ApprovalSignInLink(requestId, account!) : GdapRequests.ApprovalLink(requestId);
+        if (PrivateBrowser.Open(link, tenantId))
+            Flash = keyed
+                ? T("A private window for {0} opened, signing in as {1}. Type the password there, confirm on the phone, and click Approve all.", customer.Label, account!)
+                : T("A private window for {0} opened. Sign in there with an admin account of {0}, then click Approve all.", customer.Label);
+        else
+            FlashError = T("Microsoft Edge wasn't found, so no private window could be opened. Open the approval link yourself in a private window: {0}", link);
+        return Back(partnerId, null, customer.TenantId);
     }
+
+    /// <summary>Which group is the default group: a chosen one, or "new" for the standard group. You join it.</summary>
+    public async Task<IActionResult> OnPostDefaultGroupAsync(string partnerId, string groupId)
+    {
+        if (Find(partnerId) is not { } partner) return RedirectToPage("Index");
+        current.UseForThisRequest(partner.TenantId);
+        var (id, name, _) = await assign.GroupAsync(groupId == "new" ? null : groupId);
+        await assign.JoinAsync(id, name, T("every customer that approves GDAP"));
+        tenants.Update(partner.TenantId, t => { t.DefaultGroupId = id; t.DefaultGroupName = name; });
+        Flash = T("{0} is your default group now, with you in it.", name);
+        // The watcher looks right away rather than at its next round.
+        watcher.Nudge();
+        return Back(partner.TenantId);
+    }
+
+    /// <summary>Asks the job to stop after the customer it is working on.</summary>
+    public IActionResult OnPostStop(string partnerId, string id)
+    {
+        jobs.Find(id, partnerId)?.RequestStop();
+        return Back(partnerId, id);
+    }
+
+    /// <summary>The state of a job, for the progress display the page polls.</summary>
+    public IActionResult OnGetProgress(string partnerId, string id) =>
+        jobs.Find(id, partnerId) is not { } job ? NotFound()
+            : new JsonResult(new
+            {
+                percent = job.Finished || job.Total == 0 ? 100 : 100 * job.Rows.Count / job.Total,
+                text = T("Customer {0} of {1}", Math.Min(job.Rows.Count + 1, job.Total), job.Total),
+                current = job.Current,
+                stopping = job.StopRequested,
+                finished = job.Finished,
+            });
+
+    /// <summary>The partner given, else the one most customers are reached through.</summary>
+    private TenantEntry? Find(string? partnerId) => tenants.Find(partnerId) ?? tenants.HomePartner();
+
+    private RedirectResult Back(string partnerId, string? id = null, string? anchor = null) =>
+        Redirect("/Tenants/Gdap?partnerId=" + Uri.EscapeDataString(partnerId)
+            + (id is null ? "" : "&id=" + Uri.EscapeDataString(id))
+            + (anchor is null ? "" : "#c-" + Uri.EscapeDataString(anchor)));
 }

@@ -123,9 +123,10 @@ public class IndexModel(TenantStore tenants,
     {
         // A null domain becomes empty so Normalize always gets a string; an unusable value
         // surfaces as ArgumentException below.
-        Domain = TenantLookup.Normalize(domain ?? "");
+        Domain = domain;
         try
         {
+            Domain = TenantLookup.Normalize(domain ?? "");
             Found = await lookup.FindAsync(Domain);
             // A null result from the lookup is the normal "no directory" case, not an error.
             NoTenant = Found == null;

@@ -31,6 +31,56 @@ public class PrepareModel(TenantStore tenants, CurrentTenant current, TokenStore
     /// <summary>The security groups the customer can put a partner administrator into, as id → name.</summary>
     public List<(string Id, string Name)> SecurityGroups { get; private set; } = [];
 
+    /// <summary>Why the customer can't be opened ("prepare" or "blocked"), and for preparing: which groups of the
+    /// partner may authorize apps there, the role a group could be given, and how many customers wait.</summary>
+    public async Task<IActionResult> OnGetAsync(string tenantId, string? reason)
+    {
+        Customer = tenants.Find(tenantId);
+        if (Customer is null) return RedirectToPage("Index");
+        Reason = reason == "blocked" ? "blocked" : "prepare";
+        Partner = tenants.Find(Customer.Via);
+        if (Reason == "blocked" || Partner is null) return Page();
+        UnpreparedCount = Unprepared(Partner.TenantId).Count;
+        // The groups live in the partner's own directory.
+        current.UseForThisRequest(Partner.TenantId);
+        try
+        {
+            ConsentGroups = await gdapCheck.ConsentGroupsAsync(Customer.TenantId);
+            // Without a group to join, the way to give one the role.
+            if (ConsentGroups.Count == 0)
+            {
+                AssignPlan = await gdapAssign.PlanAsync(Customer.TenantId);
+                SecurityGroups = await gdapAssign.SecurityGroupsAsync();
+            }
+        }
+        catch (Exception e) when (e is MicrosoftApiException or SignInRequiredException)
+        {
+            ConsentGroupsError = e.Message;
+        }
+        return Page();
+    }
+
+    /// <summary>Gives a group of the partner ("new": the standard group) the customer's role that may authorize apps,
+    /// and puts the signed-in partner account in it.</summary>
+    public async Task<IActionResult> OnPostAssignAsync(string tenantId, string groupId)
+    {
+        var customer = tenants.Find(tenantId);
+        var partner = tenants.Find(customer?.Via);
+        if (customer is null || partner is null) return RedirectToPage("Index");
+        var back = "/Tenants/Prepare?tenantId=" + customer.TenantId + "&reason=prepare";
+        current.UseForThisRequest(partner.TenantId);
+        try
+        {
+            var name = await gdapAssign.GiveRoleAsync(customer, groupId == "new" ? null : groupId);
+            Flash = Tr.T("The group {0} has the role at {1} now, and your account is in it. Microsoft needs a little time to pass that on, sometimes up to an hour. Then click \"Prepare {1}\" again.", name, customer.Label);
+        }
+        catch (Exception e) when (e is MicrosoftApiException or SignInRequiredException)
+        {
+            FlashError = Tr.T("The role could not be given: {0}", e.Message);
+        }
+        return Redirect(back);
+    }
+
     /// <summary>Puts the signed-in partner account in the group the customer's GDAP role is assigned to.
     /// </summary>
     public async Task<IActionResult> OnPostJoinAsync(string tenantId, string groupId)

@@ -22,8 +22,11 @@ public class TermsModel(TenantStore tenants, CurrentTenant current, GdapRequests
     /// The &amp;&amp; binds tighter than ||: a term is offered for renewal when it does not extend,
     /// and its customer is either unknown or has no pending renewal and is not hidden.
     /// </summary>
-    public List<GdapRequests.Term> ToRenew => Terms.Where(t => !t.Extends &&
+    public List<GdapRequests.Term> ToRenew => Terms.Where(t => !t.Extends && !Renewed(t) &&
         (tenants.Find(t.CustomerId) is not { } known || known.GdapRenewalId is null && !known.Hidden)).ToList();
+
+    /// <summary>The customer's access goes on through another term that extends itself.</summary>
+    public bool Renewed(GdapRequests.Term term) => Terms.Any(o => o.CustomerId == term.CustomerId && o.Extends);
 
     public TenantEntry? Customer(GdapRequests.Term term) => tenants.Find(term.CustomerId);
 
@@ -66,8 +69,10 @@ public class TermsModel(TenantStore tenants, CurrentTenant current, GdapRequests
             var relationships = await work.RelationshipsAsync();
             var roles = GdapRequests.RolesToAsk(relationships);
             // A null tenantId means every customer of the partner is renewed.
-            foreach (var customer in GdapRequests.Terms(relationships)
-                         .Where(t => !t.Extends && (tenantId is null || t.CustomerId.Equals(tenantId, StringComparison.OrdinalIgnoreCase)))
+            var terms = GdapRequests.Terms(relationships);
+            foreach (var customer in terms
+                         .Where(t => !t.Extends && !terms.Any(o => o.CustomerId == t.CustomerId && o.Extends)
+                                     && (tenantId is null || t.CustomerId.Equals(tenantId, StringComparison.OrdinalIgnoreCase)))
                          .Select(t => tenants.Find(t.CustomerId)).OfType<TenantEntry>()
                          // A company hidden before this ran: skipped, the same filter the button uses, for the
                          // same reason.
