@@ -65,4 +65,14 @@ public sealed class GroupRoleJob
 	/// Null while no error happened; otherwise the text shown on the page.
 	/// </summary>
 	public string? Error { get; set; }
+
+	/// <summary>The state for a progress display that polls it.</summary>
+	public object Progress() => new
+	{
+		percent = Finished || Total == 0 ? 100 : 100 * Rows.Count / Total,
+		text = Tr.T("Customer {0} of {1}", Math.Min(Rows.Count + 1, Total), Total),
+		current = Current,
+		stopping = StopRequested,
+		finished = Finished,
+	};
 }

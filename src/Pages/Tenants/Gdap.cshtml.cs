@@ -177,15 +177,7 @@ public class GdapModel(TenantStore tenants, CurrentTenant current, GdapRequests 
 
     /// <summary>The state of a job, for the progress display the page polls.</summary>
     public IActionResult OnGetProgress(string partnerId, string id) =>
-        jobs.Find(id, partnerId) is not { } job ? NotFound()
-            : new JsonResult(new
-            {
-                percent = job.Finished || job.Total == 0 ? 100 : 100 * job.Rows.Count / job.Total,
-                text = T("Customer {0} of {1}", Math.Min(job.Rows.Count + 1, job.Total), job.Total),
-                current = job.Current,
-                stopping = job.StopRequested,
-                finished = job.Finished,
-            });
+        jobs.Find(id, partnerId) is not { } job ? NotFound() : new JsonResult(job.Progress());
 
     /// <summary>The partner given, else the one most customers are reached through.</summary>
     private TenantEntry? Find(string? partnerId) => tenants.Find(partnerId) ?? tenants.HomePartner();

@@ -49,15 +49,7 @@ public class GroupRoleModel(TenantStore tenants, CurrentTenant current, TokenSto
 
     /// <summary>The state of the job, for the progress display the page polls.</summary>
     public IActionResult OnGetProgress(string partnerId, string id) =>
-        jobs.Find(id, partnerId) is not { } job ? NotFound()
-            : new JsonResult(new
-            {
-                percent = job.Finished || job.Total == 0 ? 100 : 100 * job.Rows.Count / job.Total,
-                text = Tr.T("Customer {0} of {1}", Math.Min(job.Rows.Count + 1, job.Total), job.Total),
-                current = job.Current,
-                stopping = job.StopRequested,
-                finished = job.Finished,
-            });
+        jobs.Find(id, partnerId) is not { } job ? NotFound() : new JsonResult(job.Progress());
 
     private TenantEntry? Find(string? partnerId) => tenants.Find(partnerId) ?? tenants.HomePartner();
 
