@@ -28,6 +28,16 @@ public sealed class OverviewJob
 
     public void RequestStop() => _stopRequested = true;
 
+    /// <summary>The state for a progress display that polls it.</summary>
+    public object Progress() => new
+    {
+        pct = Total == 0 ? 100 : 100 * Done / Total,
+        message = Tr.T("Customer {0} of {1}", Math.Min(Done + 1, Total), Total),
+        current = Current,
+        done = Finished,
+        stopping = StopRequested,
+    };
+
     private int _done;
     private volatile bool _stopRequested;
     /// <summary>

@@ -71,13 +71,6 @@ public class SecurityModel : AppPageModel
     {
         var job = jobs.Latest(Kind);
         if (job is null) return NotFound();
-        return new JsonResult(new
-        {
-            pct = job.Total == 0 ? 100 : 100 * job.Done / job.Total,
-            message = T("Customer {0} of {1}", Math.Min(job.Done + 1, job.Total), job.Total),
-            current = job.Current,
-            done = job.Finished,
-            stopping = job.StopRequested,
-        });
+        return new JsonResult(job.Progress());
     }
 }
