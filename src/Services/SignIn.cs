@@ -59,6 +59,8 @@ public static partial class SignIn
                     var tid = context.Principal?.FindFirst("tid")?.Value ?? "";
                     var account = context.Principal?.FindFirst("preferred_username")?.Value ?? "";
                     var answer = context.TokenEndpointResponse!;
+                    // Access tokens cached from an earlier sign-in at this tenant (a partner's, say) don't outlive the new one.
+                    services.GetRequiredService<TokenStore>().ForgetAccessTokens(tid);
                     services.GetRequiredService<TokenStore>().Save(tid, account, answer.RefreshToken ?? "", answer.AccessToken ?? "",
                         int.TryParse(answer.ExpiresIn, out var seconds) ? seconds : 3600);
                     var tenants = services.GetRequiredService<TenantStore>();

@@ -124,6 +124,9 @@ public sealed class GdapTests(AppFixture app) : IDisposable
         var page = $"/Tenants/Prepare?tenantId={Wingtip}&reason=prepare";
         Assert.Contains("No security group of yours has been given a role at this customer that may authorize apps.",
             (await Post(client, page, "One", ("tenantId", Wingtip))).Html);
+        // The customer list shows the reason with the customer's row.
+        Assert.Matches("Wingtip Toys</.*?To be prepared once</a>\\s*<div[^>]*>⚠ Last attempt: No security group of yours",
+            WebUtility.HtmlDecode(await client.GetStringAsync("/Tenants")).ReplaceLineEndings(" "));
 
         var assigned = await Post(client, page, "Assign", ("tenantId", Wingtip), ("groupId", "new"));
         Assert.Contains("Your account is in the group", assigned.Html);

@@ -89,6 +89,8 @@ public sealed class SignInTests(AppFixture app) : IDisposable
     {
         var client = await ThroughPartner("adatumzorg.nl");
         var id = Cloud("adatumzorg.nl").Id;
+        // The partner's SharePoint token, refused there, is cached before the customer's own admin signs in.
+        Assert.Contains("Microsoft doesn&#x27;t let partner accounts (GDAP) into the SharePoint sites", await client.GetStringAsync("/Check"));
         var admin = await client.GetStringAsync("/Tenants/Admin/" + id);
         Assert.Contains("peter@adatumzorg.nl", admin);
         var link = System.Net.WebUtility.HtmlDecode(Regex.Match(admin, "href=\"(/signin/[^\"]+login=ilse[^\"]+)\"").Groups[1].Value);
@@ -99,6 +101,7 @@ public sealed class SignInTests(AppFixture app) : IDisposable
 
         Assert.True(app.Services.GetRequiredService<TokenStore>().HasOwnAdmin(id));
         Assert.Equal("ilse@adatumzorg.nl", app.Services.GetRequiredService<TokenStore>().AccountFor(id));
+        Assert.DoesNotContain("✖", await client.GetStringAsync("/Check"));
     }
 
     [Fact]
@@ -124,10 +127,15 @@ public sealed class SignInTests(AppFixture app) : IDisposable
     [Fact]
     public async Task APartnerWorksAtACustomerThroughGdapButNotInItsSharePoint()
     {
-        var check = await (await ThroughPartner("adatumzorg.nl")).GetStringAsync("/Check");
+        var client = await ThroughPartner("adatumzorg.nl");
+        var check = await client.GetStringAsync("/Check");
         Assert.Contains("anna@northwindit.nl", check);
         Assert.Contains("through your partner account (GDAP)", check);
         Assert.Contains("Microsoft doesn&#x27;t let partner accounts (GDAP) into the SharePoint sites", check);
+        // The storage page says so too, with the customer's admins, instead of sizes it couldn't read.
+        var storage = await client.GetStringAsync("/Solutions/Storage");
+        Assert.Contains("Microsoft doesn&#x27;t let partner accounts (GDAP) into the SharePoint sites", storage);
+        Assert.Contains("peter@adatumzorg.nl", storage);
     }
 
     [Theory]
