@@ -7,10 +7,10 @@ namespace TenantSupport365.Pages;
 public sealed record CheckResult(string Name, string Needs, string? Error);
 
 /// <summary>Connection troubleshooting: what the current session is signed in as and which permissions it holds. Useful when an action silently does nothing.</summary>
-public class CheckModel(MicrosoftApi api, CurrentTenant current, PermissionRepair repair) : AppPageModel
+public class CheckModel(MicrosoftApi api, CurrentTenant current, PermissionRepair repair, TokenStore tokens) : AppPageModel
 {
     public string TenantId { get; private set; } = "";
-    /// <summary>True when this client row is reached through another tenant's partner relationship.</summary>
+    /// <summary>True when this customer is worked on through its partner's sign-in (GDAP), not an admin account of its own.</summary>
     public bool ViaPartner { get; private set; }
     public string Account { get; private set; } = "";
     public List<string> Scopes { get; private set; } = [];
@@ -43,7 +43,7 @@ public class CheckModel(MicrosoftApi api, CurrentTenant current, PermissionRepai
     public async Task OnGetAsync()
     {
         TenantId = current.Require();
-        ViaPartner = current.Tenant?.Via is not null;
+        ViaPartner = tokens.IsPartnerSignIn(TenantId);
         // Reads claims from the token cached for Graph, not from a live call.
         var claims = await api.TokenClaimsAsync("https://graph.microsoft.com");
         // The cached access token names the signed-in account and the permissions it carries.

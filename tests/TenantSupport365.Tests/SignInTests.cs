@@ -101,7 +101,9 @@ public sealed class SignInTests(AppFixture app) : IDisposable
 
         Assert.True(app.Services.GetRequiredService<TokenStore>().HasOwnAdmin(id));
         Assert.Equal("ilse@adatumzorg.nl", app.Services.GetRequiredService<TokenStore>().AccountFor(id));
-        Assert.DoesNotContain("✖", await client.GetStringAsync("/Check"));
+        var check = await client.GetStringAsync("/Check");
+        Assert.DoesNotContain("✖", check);
+        Assert.DoesNotContain("through your partner account (GDAP)", check);
     }
 
     [Fact]
