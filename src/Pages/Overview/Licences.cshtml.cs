@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Mvc;
 using TenantSupport365.Services;
 using static TenantSupport365.Services.Localization.Tr;
 
@@ -7,15 +6,12 @@ namespace TenantSupport365.Pages.Overview;
 /// <summary>
 /// The licences of every readable tenant: free seats, their status, and what the partner bought for it.
 /// </summary>
-public class LicencesModel(OverviewJobs jobs, TenantStore tenants) : AppPageModel
+public class LicencesModel(OverviewJobs jobs, TenantStore tenants) : OverviewPageModel(jobs, Kind, LicenceOverview.ReadAsync)
 {
     /// <summary>
     /// This key ties the start, stop and progress handlers (and the ⬡ menu's counter) to the same job.
     /// </summary>
     public const string Kind = "licences";
-
-    public OverviewJob? Job { get; private set; }
-    public int Readable { get; private set; }
 
     public record Row(TenantEntry Customer, LicenceOverview.Result? Result, string? Error);
 
@@ -29,29 +25,4 @@ public class LicencesModel(OverviewJobs jobs, TenantStore tenants) : AppPageMode
             .ThenByDescending(r => r.Result?.Unused ?? 0)
             .ThenBy(r => r.Customer.Label, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
-
-    public void OnGet()
-    {
-        Job = jobs.Latest(Kind);
-        Readable = jobs.Readable().Count;
-    }
-
-    public IActionResult OnPostRead()
-    {
-        jobs.Start(Kind, LicenceOverview.ReadAsync);
-        return RedirectToPage();
-    }
-
-    public IActionResult OnPostStop()
-    {
-        jobs.Latest(Kind)?.RequestStop();
-        return RedirectToPage();
-    }
-
-    public IActionResult OnGetProgress()
-    {
-        var job = jobs.Latest(Kind);
-        if (job is null) return NotFound();
-        return new JsonResult(job.Progress());
-    }
 }

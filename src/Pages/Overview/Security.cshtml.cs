@@ -7,24 +7,19 @@ namespace TenantSupport365.Pages.Overview;
 /// <summary>
 /// One read against every readable tenant, sorted worst first.
 /// </summary>
-public class SecurityModel : AppPageModel
+public class SecurityModel : OverviewPageModel
 {
     /// <summary>
     /// This key ties the start, stop and progress handlers to the same job.
     /// </summary>
     public const string Kind = "security";
 
-    private readonly OverviewJobs jobs;
     private readonly TenantStore tenants;
 
-    public SecurityModel(OverviewJobs jobs, TenantStore tenants)
+    public SecurityModel(OverviewJobs jobs, TenantStore tenants) : base(jobs, Kind, SecurityOverview.ReadAsync)
     {
-        this.jobs = jobs;
         this.tenants = tenants;
     }
-
-    public OverviewJob? Job { get; private set; }
-    public int Readable { get; private set; }
 
     public record Row(TenantEntry Customer, SecurityOverview.Result? Result, string Level, List<string> Reasons, string? Error);
 
@@ -48,29 +43,4 @@ public class SecurityModel : AppPageModel
             .OrderBy(r => r.Level switch { "red" => 0, "orange" => 1, "grey" => 2, _ => 3 })
             .ThenBy(r => r.Customer!.Label, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
-
-    public void OnGet()
-    {
-        Job = jobs.Latest(Kind);
-        Readable = jobs.Readable().Count;
-    }
-
-    public IActionResult OnPostRead()
-    {
-        jobs.Start(Kind, SecurityOverview.ReadAsync);
-        return RedirectToPage();
-    }
-
-    public IActionResult OnPostStop()
-    {
-        jobs.Latest(Kind)?.RequestStop();
-        return RedirectToPage();
-    }
-
-    public IActionResult OnGetProgress()
-    {
-        var job = jobs.Latest(Kind);
-        if (job is null) return NotFound();
-        return new JsonResult(job.Progress());
-    }
 }
