@@ -60,8 +60,9 @@ public static partial class SignIn
                     var account = context.Principal?.FindFirst("preferred_username")?.Value ?? "";
                     var answer = context.TokenEndpointResponse!;
                     // Access tokens cached from an earlier sign-in at this tenant (a partner's, say) don't outlive the new one.
-                    services.GetRequiredService<TokenStore>().ForgetAccessTokens(tid);
-                    services.GetRequiredService<TokenStore>().Save(tid, account, answer.RefreshToken ?? "", answer.AccessToken ?? "",
+                    var tokens = services.GetRequiredService<TokenStore>();
+                    tokens.ForgetAccessTokens(tid);
+                    tokens.Save(tid, account, answer.RefreshToken ?? "", answer.AccessToken ?? "",
                         int.TryParse(answer.ExpiresIn, out var seconds) ? seconds : 3600);
                     var tenants = services.GetRequiredService<TenantStore>();
                     if (tenants.Find(tid) is null) tenants.Add(tid, account.Split('@').Last().ToLowerInvariant());
