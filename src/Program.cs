@@ -204,9 +204,9 @@ app.MapGet("/signin/{tenantId}",
     {
         var tenant = tenants.Find(tenantId);
         if (tenant == null) return Results.Redirect("/Tenants");
-        // The list pattern accepts only a local path: it must start with one '/' and not a second,
-        // so "//host" (protocol-relative) and absolute URLs fall back to "/".
-        var back = returnUrl is [ '/', not '/', ..] ? returnUrl : "/";
+        // The list pattern accepts only a local path: it must start with one '/' and not a second or a
+        // backslash, so "//host" and "/\host" (protocol-relative) and absolute URLs fall back to "/".
+        var back = returnUrl is [ '/', not ('/' or '\\'), ..] ? returnUrl : "/";
         // A sign-in hint makes Microsoft skip its account tile and go straight to the password.
         if (login is { Length: > 3 and < 256 } && login.Contains('@') && !login.Any(char.IsWhiteSpace))
             return Results.Challenge(TenantSupport365.Services.SignIn.For(tenant.TenantId, back, "login", login: login),
@@ -249,7 +249,7 @@ app.MapGet("/lang/{code}", (HttpContext context, string code, string? returnUrl)
         HttpOnly = true, SameSite = SameSiteMode.Lax, Secure = context.Request.IsHttps,
         Expires = DateTimeOffset.Now.AddYears(1), IsEssential = true,
     });
-    return Results.Redirect(returnUrl is [ '/', not '/', ..] ? returnUrl : "/");
+    return Results.Redirect(returnUrl is [ '/', not ('/' or '\\'), ..] ? returnUrl : "/");
 }).AllowAnonymous();
 
 app.Run();

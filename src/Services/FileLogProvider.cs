@@ -26,7 +26,7 @@ public sealed class FileLogProvider : ILoggerProvider
         foreach (var f in Directory.GetFiles(Folder, "log-*.txt"))
         {
             try { if (File.GetLastWriteTime(f) < DateTime.Now.AddDays(-KeepDays)) File.Delete(f); }
-            catch (IOException) { }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
         // A start line marks each run, so separate runs within one day's file can be told apart.
         Write($"=== start {DateTime.Now:yyyy-MM-dd HH:mm:ss}, version {typeof(FileLogProvider).Assembly.GetName().Version}, process {Environment.ProcessId}");
@@ -60,7 +60,10 @@ public sealed class FileLogProvider : ILoggerProvider
                 }
                 _writer.WriteLine(line);
             }
-            catch (IOException) { _writer = null; }   // never break the app over a log
+            // Never break the app over a log: a failed writer is closed and the next line opens a new one; after
+            // Dispose, as at shutdown, lines are dropped.
+            catch (IOException) { try { _writer?.Dispose(); } catch (IOException) { } _writer = null; }
+            catch (ObjectDisposedException) { }
         }
     }
 

@@ -123,13 +123,19 @@ public sealed class SharePointService(MicrosoftApi api, AuditLog audit)
         => "i:0#.f|membership|" + upn.ToLowerInvariant();
 
     /// <summary>The library's folders with unique permissions, as paths
-    /// relative to the library root, from one bulk /items query rather
+    /// relative to the library root, from bulk /items queries of 5000 items a page rather
     /// than one request per folder.</summary>
     private async Task<List<(int Id, string Path)>> UniqueFoldersAsync(string siteUrl, LibraryRow library)
     {
-        var node = await Api.SharePointAsync(HttpMethod.Get, siteUrl,
-            List(library.Id) + "/items?$select=Id,FileRef,FileSystemObjectType,HasUniqueRoleAssignments&$top=5000");
-        var items = node?["value"]?.AsArray() ?? [];
+        var items = new List<JsonNode?>();
+        string? next = List(library.Id) + "/items?$select=Id,FileRef,FileSystemObjectType,HasUniqueRoleAssignments&$top=5000";
+        while (next is not null)
+        {
+            var node = await Api.SharePointAsync(HttpMethod.Get, siteUrl, next);
+            items.AddRange(node?["value"]?.AsArray() ?? []);
+            // The next page comes as a full address on the same site.
+            next = node.Str("odata.nextLink") is { Length: > 0 } link ? link[siteUrl.TrimEnd('/').Length..] : null;
+        }
         // Type 1 marks a folder; files and folders that inherit are left out.
         var folders = items.Where(i => i.Int("FileSystemObjectType") == 1 && i.Bool("HasUniqueRoleAssignments")).ToList();
         var libraryRoot = Uri.UnescapeDataString(new Uri(library.Url).AbsolutePath).TrimEnd('/') + "/";

@@ -69,7 +69,7 @@ public static partial class SignIn
                     // A customer reached through its partner is chosen, not the partner it signed in at.
                     CurrentTenant.Select(context.HttpContext,
                         context.Properties!.Items.TryGetValue(SelectItem, out var select) && tenants.Find(select) is not null ? select! : tid);
-                    context.Response.Redirect(context.Properties.RedirectUri is [ '/', not '/', ..] back ? back : "/");
+                    context.Response.Redirect(context.Properties.RedirectUri is [ '/', not ('/' or '\\'), ..] back ? back : "/");
                     context.HandleResponse();
                     return Task.CompletedTask;
                 };

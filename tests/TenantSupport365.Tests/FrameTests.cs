@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Hosting.Internal;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using TenantSupport365.Services;
@@ -66,6 +67,10 @@ public sealed class FrameTests(AppFixture app)
         await tray.StopAsync(default);
         for (var i = 0; i < 50 && System.Windows.Forms.NotifyIcon.Shown is not null; i++) await Task.Delay(100);
         Assert.Null(System.Windows.Forms.NotifyIcon.Shown);
+        // A line logged while the host shuts down, after the log file's provider is gone, is dropped.
+        var log = new FileLogProvider();
+        log.Dispose();
+        log.CreateLogger("stop").LogInformation("after the stop");
     }
 
     [Fact]

@@ -110,5 +110,8 @@ public sealed class OverviewTests(AppFixture app)
         var english = await client.GetStringAsync("/lang/en?returnUrl=/Problems");
         Assert.Contains("<h1 class=\"h3 mb-1\">⚠️ Problems</h1>", english);
         Assert.Contains(at.ToString("g", CultureInfo.GetCultureInfo("en-GB")), english);
+        // A return address that a browser reads as another host ("/\host") goes to the start page instead.
+        var outside = await client.GetAsync("/lang/en?returnUrl=/%5Cevil.example/Problems");
+        Assert.DoesNotContain("evil.example", outside.RequestMessage!.RequestUri!.ToString());
     }
 }

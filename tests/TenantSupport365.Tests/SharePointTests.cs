@@ -103,9 +103,20 @@ public sealed class SharePointTests(AppFixture app)
     [Fact]
     public async Task CompareWithSharePointShowsEachSiteUniqueLibraryAndFolderWithBothLevels()
     {
-        var html = WebUtility.HtmlDecode(await Fabrikam().GetStringAsync("/Users/Compare?a=frank@fabrikam.nl&b=eva@fabrikam.nl&sp=true"));
-        Assert.Contains("<td>Finance</td><td>Full control</td><td>Can edit</td>", html);
-        Assert.Contains("<td>Finance › Archief</td><td>Full control</td><td>Can read</td>", html);
-        Assert.Contains("<td>Finance › Documents › Salarissen</td><td>Full control</td><td>—</td>", html);
+        // A folder of its own behind 5000 files comes on SharePoint's second page of items.
+        var documents = Read(Finance, s => s.Libraries.First(l => l.Title == "Documents"));
+        lock (app.Cloud.Cloud.Gate)
+            documents.Items.AddRange([.. Enumerable.Range(1000, 5000).Select(id => new SpItem { Id = id, Path = $"Facturen/{id}.pdf" }),
+                new SpItem { Id = 9000, Path = "Loon", IsFolder = true, HasUniqueRoleAssignments = true,
+                    RoleAssignments = documents.Items.First(i => i.Path == "Salarissen").RoleAssignments }]);
+        try
+        {
+            var html = WebUtility.HtmlDecode(await Fabrikam().GetStringAsync("/Users/Compare?a=frank@fabrikam.nl&b=eva@fabrikam.nl&sp=true"));
+            Assert.Contains("<td>Finance</td><td>Full control</td><td>Can edit</td>", html);
+            Assert.Contains("<td>Finance › Archief</td><td>Full control</td><td>Can read</td>", html);
+            Assert.Contains("<td>Finance › Documents › Salarissen</td><td>Full control</td><td>—</td>", html);
+            Assert.Contains("<td>Finance › Documents › Loon</td><td>Full control</td><td>—</td>", html);
+        }
+        finally { lock (app.Cloud.Cloud.Gate) documents.Items.RemoveAll(i => i.Id >= 1000); }
     }
 }

@@ -117,6 +117,15 @@ public sealed class SignInTests(AppFixture app) : IDisposable
     }
 
     [Fact]
+    public async Task ASignInGoesBackOnlyToAPageOfTheProgram()
+    {
+        var client = app.SignedInAt("fabrikam.nl");
+        var page = await client.GetAsync($"/signin/{Cloud("fabrikam.nl").Id}?prompt=select_account&returnUrl=/%5Cevil.example/Users");
+        var back = await AppFixture.AnswerAsync(client, page, "frank@fabrikam.nl");
+        Assert.Equal("http://localhost/", back.RequestMessage!.RequestUri!.ToString());
+    }
+
+    [Fact]
     public async Task ADeclinedConsentLandsOnSignInProblem()
     {
         var client = app.Browser();

@@ -221,6 +221,8 @@ public class PrepareModel(TenantStore tenants, CurrentTenant current, TokenStore
                 var problem = await partnerConsent.PrepareAsync(c);
                 if (problem is not null) failed[c.TenantId] = problem;
             }
+            // An error at one customer (no answer, say) is its reason; the others go on.
+            catch (MicrosoftApiException e) { failed[c.TenantId] = e.Message; }
             finally { gate.Release(); }
         }));
         // For example, 10 unprepared customers with 3 failures gives 7 prepared.
