@@ -45,7 +45,7 @@ public class CheckModel(MicrosoftApi api, CurrentTenant current, PermissionRepai
         TenantId = current.Require();
         ViaPartner = tokens.IsPartnerSignIn(TenantId);
         // Reads claims from the token cached for Graph, not from a live call.
-        var claims = await api.TokenClaimsAsync("https://graph.microsoft.com");
+        var claims = await api.TokenClaimsAsync(TokenStore.GraphResource);
         // The cached access token names the signed-in account and the permissions it carries.
         Account = claims.Str("upn") is { Length: > 0 } upn ? upn : claims.Str("unique_name");
         // Scopes are sorted so the page lists them in a stable order.

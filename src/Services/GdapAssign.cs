@@ -179,7 +179,7 @@ public sealed class GdapAssign
     /// Either the group picked from the list, or one created for the purpose. A group nobody controls saves roles to
     /// no one.
     /// </summary>
-    public async Task<(string Id, string Name, bool made)> GroupAsync(string? groupId)
+    public async Task<(string Id, string Name, bool New)> GroupAsync(string? groupId)
     {
         var existing = await SecurityGroupsAsync();
         if (groupId != null)
@@ -203,11 +203,11 @@ public sealed class GdapAssign
             return (named.Id, named.Name, false);
         }
 
-        var made = await _directory.CreateGroupAsync(NewGroupName,
+        var id = await _directory.CreateGroupAsync(NewGroupName,
             "Partner Center (GDAP): may authorize apps such as TenantSupport365 at customers.",
             "TenantSupport365admins", m365: false, privateGroup: false);
         // True tells the assignment that the group is brand new and needs the longer wait.
-        return (made, NewGroupName, true);
+        return (id, NewGroupName, true);
     }
 
     /// <summary>
@@ -294,8 +294,8 @@ public sealed class GdapAssign
             return true;
         }
 
-        var @do = existing["accessDetails"]?["unifiedRoles"]?.AsArray() ?? [];
-        var roles = @do.Select(x => x.Str("roleDefinitionId")).ToList();
+        var held = existing["accessDetails"]?["unifiedRoles"]?.AsArray() ?? [];
+        var roles = held.Select(x => x.Str("roleDefinitionId")).ToList();
         // Used by the single-role path: if the group already holds any preferred role here,
         // nothing is added, even when it is a different role from the one planned.
         if (onlyWithoutConsentRole && roles.Any(r => Preferred.Contains(r, StringComparer.OrdinalIgnoreCase)))

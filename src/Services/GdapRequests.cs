@@ -5,7 +5,6 @@ using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using TenantSupport365.Services.Localization;
-using static TenantSupport365.Services.JsonNodeExtensions;
 
 namespace TenantSupport365.Services;
 
@@ -18,16 +17,6 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
     TenantStore tenants, CurrentTenant current, PermissionRepair repair, GdapAssign assign,
     AuditLog audit, ApiActivity activity, ILogger<GdapRequests> log)
 {
-    private readonly IHttpClientFactory adm = httpFactory;
-    private readonly MicrosoftApi adn = api;
-    private readonly TokenStore ado = tokens;
-    private readonly TenantStore adp = tenants;
-    private readonly CurrentTenant adq = current;
-    private readonly PermissionRepair adr = repair;
-    private readonly GdapAssign ads = assign;
-    private readonly AuditLog adt = audit;
-    private readonly ApiActivity adu = activity;
-    private readonly ILogger<GdapRequests> adv = log;
 
     /// <summary>The extension method as a plain call, as this class reads JSON.</summary>
     private static string Str(JsonNode? node, string name) => node.Str(name);
@@ -50,7 +39,7 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
     /// </summary>
     public async Task<List<(string TenantId, string Name, string Domain)>> PartnerCenterCustomersAsync()
     {
-        string token = await ado.GetAccessTokenAsync(adq.Require(), "https://api.partnercenter.microsoft.com");
+        string token = await tokens.GetAccessTokenAsync(current.Require(), "https://api.partnercenter.microsoft.com");
 
         // The next page is named by `links.next`: its uri plus the continuation token in its
         // headers. Without a token the listing ends.
@@ -73,18 +62,18 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
             HttpResponseMessage response;
             try
             {
-                response = await adm.CreateClient("microsoft").SendAsync(message);
+                response = await httpFactory.CreateClient("microsoft").SendAsync(message);
             }
             catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
             {
                 // A request that never got an answer is still logged to the activity list, with
                 // status 0 and the time waited, before the error is raised.
-                adu.Add("Partner Center", HttpMethod.Get, message.RequestUri!.ToString(), 0, watch.ElapsedMilliseconds);
+                activity.Add("Partner Center", HttpMethod.Get, message.RequestUri!.ToString(), 0, watch.ElapsedMilliseconds);
                 throw MicrosoftApi.NoAnswer();
             }
             using (response)
             {
-                adu.Add("Partner Center", HttpMethod.Get, message.RequestUri!.ToString(), (int)response.StatusCode, watch.ElapsedMilliseconds);
+                activity.Add("Partner Center", HttpMethod.Get, message.RequestUri!.ToString(), (int)response.StatusCode, watch.ElapsedMilliseconds);
                 // The body is read before the status is checked and is only parsed on success; a
                 // refusal carries just its status code into the message.
                 string body = await response.Content.ReadAsStringAsync();
@@ -134,7 +123,7 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
     /// already has one" and "which one to act on".
     /// </summary>
     public Task<List<JsonNode>> RelationshipsAsync() =>
-        adn.GraphListAsync("/tenantRelationships/delegatedAdminRelationships?$select=id,displayName,status,customer,accessDetails,endDateTime,autoExtendDuration");
+        api.GraphListAsync("/tenantRelationships/delegatedAdminRelationships?$select=id,displayName,status,customer,accessDetails,endDateTime,autoExtendDuration");
 
     /// <summary>Active relationships, nearest their end first.</summary>
     public static List<Term> Terms(List<JsonNode> relationships) =>
@@ -173,7 +162,7 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
         public bool EndsWithin(int days) => !this.Extends && this.DaysLeft is int left && left <= days;
     }
 
-    private static IEnumerable<JsonNode?> Of(List<JsonNode> relationships, string customerId) =>
+    private static IEnumerable<JsonNode?> ForCustomer(List<JsonNode> relationships, string customerId) =>
         relationships.Where(r => Str(r!["customer"], "tenantId").Equals(customerId, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
@@ -185,7 +174,7 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
     {
         // Statuses are collected over every relationship on the customer, so one active
         // relationship outweighs any pending or ended ones.
-        List<string> states = Of(relationships, customerId).Select(r => Str(r, "status")).ToList();
+        List<string> states = ForCustomer(relationships, customerId).Select(r => Str(r, "status")).ToList();
         if (states.Contains("active"))
         {
             return null;
@@ -257,7 +246,7 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
 
         // Only approvalPending and created count as reusable here; a relationship already approved
         // or activating is not reused, so a new request is created beside it.
-        JsonNode? existing = Of(relationships, customer.TenantId)
+        JsonNode? existing = ForCustomer(relationships, customer.TenantId)
             .FirstOrDefault(r => Str(r, "status") is "approvalPending" or "created");
         string id;
         if (existing is not null)
@@ -284,7 +273,7 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
                 // trimmed again.
                 label = label[..50].Trim();
             }
-            JsonNode? created = await adn.GraphSendAsync(HttpMethod.Post, "/tenantRelationships/delegatedAdminRelationships",
+            JsonNode? created = await api.GraphSendAsync(HttpMethod.Post, "/tenantRelationships/delegatedAdminRelationships",
                 new JsonObject
                 {
                     ["displayName"] = label,
@@ -302,7 +291,7 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
             // If this lock fails the relationship stays at created, and the next request picks it
             // up and locks it then.
             await LockAsync(id);
-            adt.Write(renewal ? "GDAP renewal requested" : "GDAP access requested", customer.Label,
+            audit.Write(renewal ? "GDAP renewal requested" : "GDAP access requested", customer.Label,
                        $"{roles.Count} roles, 2 years, extends itself; waits for the customer's approval");
         }
 
@@ -311,11 +300,11 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
         {
             // A renewal leaves GdapState and GdapRequestId alone, so the current term still counts
             // as the customer's access while the renewal waits.
-            adp.Update(customer.TenantId, t => t.GdapRenewalId = id);
+            tenants.Update(customer.TenantId, t => t.GdapRenewalId = id);
         }
         else
         {
-            adp.Update(customer.TenantId, t => { t.GdapState = "pending"; t.GdapRequestId = id; });
+            tenants.Update(customer.TenantId, t => { t.GdapState = "pending"; t.GdapRequestId = id; });
         }
         return id;
     }
@@ -344,24 +333,24 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
         // Roles are given only when the relationship is active and carries roles; the audit entry
         // is written only when GiveRolesAsync reports true.
         if (status == "active" && RolesOf(term!) is { Count: > 0 } roles
-            && await ads.GiveRolesAsync(id, group.Id, roles, group.New, customer.Label))
+            && await assign.GiveRolesAsync(id, group.Id, roles, group.New, customer.Label))
         {
-            adt.Write("GDAP roles given to a security group", customer.Label, $"{group.Name}: {roles.Count} roles (renewal)");
+            audit.Write("GDAP roles given to a security group", customer.Label, $"{group.Name}: {roles.Count} roles (renewal)");
         }
 
         // The renewal id is cleared on every outcome past the pending check, whether the renewal
         // became active or ended.
-        adp.Update(customer.TenantId, t => t.GdapRenewalId = null);
+        tenants.Update(customer.TenantId, t => t.GdapRenewalId = null);
         // Cached tokens for the customer are dropped so the next sign-in picks up the changed
         // roles.
-        ado.ForgetAccessTokens(customer.TenantId);
+        tokens.ForgetAccessTokens(customer.TenantId);
         return status == "active";
     }
 
     /// <summary>
     /// Locks a relationship for approval, so the customer can approve it.
     /// </summary>
-    private Task LockAsync(string relationshipId) => adn.GraphSendAsync(
+    private Task LockAsync(string relationshipId) => api.GraphSendAsync(
         HttpMethod.Post,
         "/tenantRelationships/delegatedAdminRelationships/" + Uri.EscapeDataString(relationshipId) + "/requests",
         new JsonObject { ["action"] = "lockForApproval" });
@@ -378,23 +367,23 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
         // none, and nothing is assigned.
         if (state is not null)
         {
-            adp.Update(customer.TenantId, t => t.GdapState = state);
+            tenants.Update(customer.TenantId, t => t.GdapState = state);
             return false;
         }
 
         // Every active relationship on the customer is given to the group, not just the newest, so
         // roles from older terms still running stay assigned.
-        foreach (JsonNode? r in Of(relationships, customer.TenantId).Where(r => Str(r, "status") == "active"))
+        foreach (JsonNode? r in ForCustomer(relationships, customer.TenantId).Where(r => Str(r, "status") == "active"))
         {
             List<string> roles = RolesOf(r!);
-            if (roles.Count > 0 && await ads.GiveRolesAsync(Str(r, "id"), group.Id, roles, group.New, customer.Label))
+            if (roles.Count > 0 && await assign.GiveRolesAsync(Str(r, "id"), group.Id, roles, group.New, customer.Label))
             {
-                adt.Write("GDAP roles given to a security group", customer.Label, $"{group.Name}: {roles.Count} roles");
+                audit.Write("GDAP roles given to a security group", customer.Label, $"{group.Name}: {roles.Count} roles");
             }
         }
         // PrepareProblem is cleared along with the state once access is in place.
-        adp.Update(customer.TenantId, t => { t.GdapState = null; t.PrepareProblem = null; });
-        ado.ForgetAccessTokens(customer.TenantId);
+        tenants.Update(customer.TenantId, t => { t.GdapState = null; t.PrepareProblem = null; });
+        tokens.ForgetAccessTokens(customer.TenantId);
         return true;
     }
 
@@ -437,7 +426,7 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
                 continue;
             }
 
-            TenantEntry? existing = adp.Find(tenantId);
+            TenantEntry? existing = tenants.Find(tenantId);
             // A tenant on the list that is not reached through a partner keeps its own access
             // and is left alone.
             if (existing is not null && existing.Via is null)
@@ -455,12 +444,12 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
 
             if (existing is null)
             {
-                adp.Add(tenantId, domain, name, partner.TenantId);
+                tenants.Add(tenantId, domain, name, partner.TenantId);
                 added++;
             }
             // The state is written for both new and existing partner-reached entries, so a
             // repeated import refreshes it and resets it to null once access is active.
-            adp.Update(tenantId, t => t.GdapState = state);
+            tenants.Update(tenantId, t => t.GdapState = state);
         }
         return (added, pending);
     }
@@ -468,7 +457,7 @@ public sealed class GdapRequests(IHttpClientFactory httpFactory, MicrosoftApi ap
     /// <summary>
     /// Adds the DelegatedAdminRelationship.ReadWrite.All Graph permission the requests need.
     /// </summary>
-    public Task EnsureWriteAsync() => adr.AddGraphScopeAsync("DelegatedAdminRelationship.ReadWrite.All");
+    public Task EnsureWriteAsync() => repair.AddGraphScopeAsync("DelegatedAdminRelationship.ReadWrite.All");
 
     /// <summary>
     /// The Entra role template ids asked for when no active relationship shows which roles

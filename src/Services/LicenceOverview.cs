@@ -84,10 +84,10 @@ public static class LicenceOverview
 
             var body = await answer.Content.ReadAsStringAsync();
             // An empty body or a missing "items" array gives an empty list instead of an error.
-            var itms = (JsonNode.Parse(body)?["items"]?.AsArray()) ?? [];
+            var items = (JsonNode.Parse(body)?["items"]?.AsArray()) ?? [];
 
             // Ordered by end date, and subscriptions without an end sort last because of MaxValue.
-            return itms.Select(s =>
+            return items.Select(s =>
             {
                 // The friendly name is preferred, and offerName is used when it is empty or
                 // absent.

@@ -20,11 +20,11 @@ public sealed partial class MicrosoftApi(
 
     public Task<JsonNode?> GraphGetAsync(string path, bool advanced = false,
         CancellationToken ct = default)
-        => SendAsync(HttpMethod.Get, Graph + path, "https://graph.microsoft.com", null, advanced, false, ct);
+        => SendAsync(HttpMethod.Get, Graph + path, TokenStore.GraphResource, null, advanced, false, ct);
 
     public Task<JsonNode?> GraphSendAsync(HttpMethod method, string path, object? body = null,
         CancellationToken ct = default, string? ifMatch = null)
-        => SendAsync(method, Graph + path, "https://graph.microsoft.com", body, false, false, ct, ifMatch);
+        => SendAsync(method, Graph + path, TokenStore.GraphResource, body, false, false, ct, ifMatch);
 
     /// <summary>Follows @odata.nextLink to the end; the list cap keeps a big
     /// tenant from walking us across every page.</summary>
@@ -36,7 +36,7 @@ public sealed partial class MicrosoftApi(
         // Stops asking once max items are in hand, even when more pages remain.
         while (next is not null && items.Count < max)
         {
-            var page = await SendAsync(HttpMethod.Get, next, "https://graph.microsoft.com",
+            var page = await SendAsync(HttpMethod.Get, next, TokenStore.GraphResource,
                 null, advanced, false, ct);
             // A page without a value array adds nothing, and null entries are skipped.
             foreach (var item in page?["value"]?.AsArray() ?? [])

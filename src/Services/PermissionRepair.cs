@@ -6,8 +6,8 @@ namespace TenantSupport365.Services;
 /// <summary>Checks and mends the app's delegated permissions at the selected tenant.</summary>
 public sealed class PermissionRepair(MicrosoftApi api, TokenStore tokens, CurrentTenant current, AuditLog audit, IOptions<TenantSupportOptions> options)
 {
-    private const string GraphApp = "00000003-0000-0000-c000-000000000000", SharePointApp = "00000003-0000-0ff1-ce00-000000000000";
-    private const string SharePointScope = "AllSites.FullControl";
+    public const string GraphApp = "00000003-0000-0000-c000-000000000000", SharePointApp = "00000003-0000-0ff1-ce00-000000000000";
+    public const string SharePointScope = "AllSites.FullControl";
 
     /// <summary>The delegated Graph permissions the program needs.</summary>
     public static readonly string[] GraphScopes =

@@ -102,7 +102,7 @@ public static class SecurityOverview
             // licensed members really exist.
             var users = await api.GraphListAsync(
                 "/users?$filter=accountEnabled eq true and userType eq 'Member' and assignedLicenses/$count ne 0" +
-                "&$count=true&$select=id,displayName,userPrincipalName", 301, advanced: true);
+                "&$count=true&$select=id,displayName,userPrincipalName", MaxUsers + 1, advanced: true);
             // 301 is read so it is clear whether there are really more; only 300 are kept.
             truncated = users.Count > MaxUsers;
             people = users.Take(MaxUsers)
@@ -164,14 +164,14 @@ public static class SecurityOverview
         int PeopleChecked, bool Truncated, List<string> Unknown)
     {
         /// <summary>
-        /// No own grading: the scale is already the ampel.
+        /// No grade of its own: red, orange or green is the scale.
         /// Unknown data alone do not become red (a wrongly shown problem
         /// burns more trust than a missing check), only mentioned as "Unknown".
         /// </summary>
         public (string Grade, List<string> Gaps) Verdict()
         {
             var problems = new List<string>();
-            var unknown = new List<string>();
+            var warnings = new List<string>();
 
             // Null is skipped on purpose, because an undecidable MFA state must not turn the grade
             // red.
@@ -191,22 +191,22 @@ public static class SecurityOverview
             }
             if (PeopleWithoutMfa.Count > 0)
             {
-                unknown.Add(Tr.T("{0} people without MFA", PeopleWithoutMfa.Count));
+                warnings.Add(Tr.T("{0} people without MFA", PeopleWithoutMfa.Count));
             }
             if (LegacyBlocked == false)
             {
-                unknown.Add(Tr.T("Old sign-in methods (without MFA) aren't blocked"));
+                warnings.Add(Tr.T("Old sign-in methods (without MFA) aren't blocked"));
             }
             if (GlobalAdmins.Count == 1)
             {
-                unknown.Add(Tr.T("Only 1 Global Administrator (a second prevents a lock-out)"));
+                warnings.Add(Tr.T("Only 1 Global Administrator (a second prevents a lock-out)"));
             }
-            unknown.AddRange(Unknown.Select(u => Tr.T("Not readable: {0}", u)));
+            warnings.AddRange(Unknown.Select(u => Tr.T("Not readable: {0}", u)));
 
             // Red lists problems first, then the orange items. Orange and green never contain the
             // problems list.
-            if (problems.Count > 0) { return ("red", problems.Concat(unknown).ToList()); }
-            return unknown.Count > 0 ? ("orange", unknown) : ("green", []);
+            if (problems.Count > 0) { return ("red", problems.Concat(warnings).ToList()); }
+            return warnings.Count > 0 ? ("orange", warnings) : ("green", []);
         }
     }
 

@@ -171,11 +171,11 @@ public sealed class TokenStore(IHttpClientFactory httpFactory, IOptions<TenantSu
     {
         lock (_fileLock)
         {
-            var principal = tenants.Find(tenantId)?.Via;
+            var partnerId = tenants.Find(tenantId)?.Via;
             // A tenant whose own sign-in came from the same account as its managing tenant still
             // counts as a partner sign-in.
-            return principal is not null && All.TryGetValue(principal, out var principalSession)
-                && (!All.TryGetValue(tenantId, out var own) || own.Account.Equals(principalSession.Account, StringComparison.OrdinalIgnoreCase));
+            return partnerId is not null && All.TryGetValue(partnerId, out var partnerSession)
+                && (!All.TryGetValue(tenantId, out var own) || own.Account.Equals(partnerSession.Account, StringComparison.OrdinalIgnoreCase));
         }
     }
 

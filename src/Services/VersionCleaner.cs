@@ -121,8 +121,8 @@ public sealed partial class StorageService
         {
             if (job.StopRequested) break;
             job.Current = file[(file.LastIndexOf('/') + 1)..];
-            int versions = job.Versions;
-            long bytes = job.Bytes;
+            int versionsBefore = job.Versions;
+            long bytesBefore = job.Bytes;
             try
             {
                 foreach (var version in (await VersionsAsync(site, file)).OrderByDescending(v => v.Id).Skip(keep))
@@ -134,11 +134,11 @@ public sealed partial class StorageService
                 }
             }
             catch (MicrosoftApiException ex) { failed.Add(file + ": " + ex.Message); }
-            if (job.Versions > versions)
+            if (job.Versions > versionsBefore)
             {
                 cleaned++;
                 audit.Write(permanent ? "Old versions deleted permanently" : "Old versions sent to the recycle bin",
-                    file + " (" + site + ")", $"{job.Versions - versions} ({Format(job.Bytes - bytes)}), {keep} kept");
+                    file + " (" + site + ")", $"{job.Versions - versionsBefore} ({Format(job.Bytes - bytesBefore)}), {keep} kept");
             }
             job.Done++;
         }

@@ -181,7 +181,7 @@ public class PrepareModel(TenantStore tenants, CurrentTenant current, TokenStore
         {
             // Up to five tries with three seconds after each failure, so at most about fifteen
             // seconds. If all five fail, the company is still selected and opened.
-            try { await tokens.GetAccessTokenAsync(customer.TenantId, "https://graph.microsoft.com"); break; }
+            try { await tokens.GetAccessTokenAsync(customer.TenantId, TokenStore.GraphResource); break; }
             catch (SignInRequiredException) { await Task.Delay(TimeSpan.FromSeconds(3)); }
         }
         // The customer becomes the selected company for later requests, so the redirect to the

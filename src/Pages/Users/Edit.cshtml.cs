@@ -98,7 +98,7 @@ public class EditModel : AppPageModel
         {
             // The permission check runs before the role check, so a token that lacks the scope is
             // reported as "approval" even when the admin also has no suitable role.
-            var claims = await _api.TokenClaimsAsync("https://graph.microsoft.com");
+            var claims = await _api.TokenClaimsAsync(TokenStore.GraphResource);
             var scopes = claims.Str("scp").Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (!scopes.Contains("UserAuthenticationMethod.ReadWrite.All", StringComparer.OrdinalIgnoreCase))
                 return "approval";

@@ -18,7 +18,7 @@ public static class Tr
     /// Loaded once on first use of Tr; a missing resource or a "null" JSON body gives an empty
     /// dictionary, so everything comes out in English.
     /// </summary>
-    private static readonly Dictionary<string, string> Dutch = Load();
+    private static readonly Dictionary<string, string> DutchTexts = Load();
 
     private static Dictionary<string, string> Load()
     {
@@ -35,7 +35,7 @@ public static class Tr
     /// CultureInfo.CurrentUICulture.
     /// </summary>
     public static string T(string english) =>
-        Languages.Current == Languages.Dutch && Dutch.TryGetValue(english, out var translated) && translated.Length > 0
+        Languages.Current == Languages.Dutch && DutchTexts.TryGetValue(english, out var translated) && translated.Length > 0
             ? translated
             : english;
 
