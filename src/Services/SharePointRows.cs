@@ -1,4 +1,3 @@
-
 namespace TenantSupport365.Services;
 
 /// <summary>
