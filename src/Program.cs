@@ -48,7 +48,7 @@ builder.Logging.AddProvider(new FileLogProvider());
 // 127.0.0.1 only — Caddy is the face on the LAN. UseCaddy:false escape hatch → bind the port and serve on your own.
 builder.WebHost.UseUrls(support.UseCaddy ? "http://127.0.0.1:0" : $"http://127.0.0.1:{support.HttpPort}");
 
-// Caddy terminates TLS and sends X-Forwarded-Proto: https — AuthAssist needs the public HTTPS origin.
+// Caddy terminates TLS and sends X-Forwarded-Proto: https — the OpenID Connect handler needs the public HTTPS origin.
 builder.Services.Configure<ForwardedHeadersOptions>(o => o.ForwardedHeaders = ForwardedHeaders.XForwardedProto);
 
 builder.Services.AddHttpContextAccessor();
@@ -59,7 +59,7 @@ builder.Services.AddHttpClient(); // the default client, for outgoing requests
 // The client for Microsoft's APIs.
 builder.Services.AddHttpClient("microsoft", c => c.Timeout = TimeSpan.FromSeconds(60));
 // A small client for the login side (discovery + token refresh) — user-facing, so a slow login endpoint fails fast.
-builder.Services.AddHttpClient("login", c => c.Timeout = TimeSpan.FromSeconds(20));
+builder.Services.AddHttpClient(TokenStore.LoginClient, c => c.Timeout = TimeSpan.FromSeconds(20));
 builder.Services.AddHttpClient<TenantSupport365.Services.TenantLookup>(c => c.Timeout = TimeSpan.FromSeconds(15));
 
 builder.Services.AddSingleton<TenantSupport365.Services.TenantStore>();
@@ -128,7 +128,7 @@ app.Use((context, next) =>
     // Runs before routing so the language is set before any page renders; an unknown cookie value
     // normalizes to null and falls back to the default.
     TenantSupport365.Services.Localization.Languages.Use(
-        TenantSupport365.Services.Localization.Languages.Normalize(context.Request.Cookies["ts365.lang"])
+        TenantSupport365.Services.Localization.Languages.Normalize(context.Request.Cookies[TenantSupport365.Services.Localization.Languages.CookieName])
         ?? TenantSupport365.Services.Localization.Languages.Default);
     return next();
 });
@@ -228,23 +228,23 @@ app.MapGet("/open", async (HttpContext context, string key, LocalAccess access, 
     // A wrong or missing key only redirects and never signs in; the cookie sign-in below happens
     // only after a match.
     if (!access.Matches(key)) return Results.Redirect("/Locked");
-    await context.SignInAsync("Cookies", access.Principal());
+    await context.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, access.Principal());
     // Open on the tenant that most others are reached through, else on the list.
-    var overVia = tenants.All()
+    var partner = tenants.All()
         .Where(t => t.Via is not null)
         .GroupBy(t => t.Via!).OrderByDescending(g => g.Count())
         .Select(g => tenants.Find(g.Key))
         .FirstOrDefault(t => t is not null);
-    if (overVia is not null) CurrentTenant.Select(context, overVia.TenantId);
-    else context.Response.Cookies.Delete("ts365.tenant");
-    return Results.Redirect(overVia is null ? "/Tenants" : "/");
+    if (partner is not null) CurrentTenant.Select(context, partner.TenantId);
+    else context.Response.Cookies.Delete(CurrentTenant.CookieName);
+    return Results.Redirect(partner is null ? "/Tenants" : "/");
 }).AllowAnonymous();
 
 // The UI language, chosen in the title bar — a public route (the sign-in previews it). Set the cookie, come back.
 app.MapGet("/lang/{code}", (HttpContext context, string code, string? returnUrl) =>
 {
     var language = TenantSupport365.Services.Localization.Languages.Normalize(code) ?? TenantSupport365.Services.Localization.Languages.Default;
-    context.Response.Cookies.Append("ts365.lang", language, new CookieOptions
+    context.Response.Cookies.Append(TenantSupport365.Services.Localization.Languages.CookieName, language, new CookieOptions
     {
         HttpOnly = true, SameSite = SameSiteMode.Lax, Secure = context.Request.IsHttps,
         Expires = DateTimeOffset.Now.AddYears(1), IsEssential = true,
@@ -258,5 +258,5 @@ app.Run();
 finally
 {
     // The mutex is the single-instance lock for the life of the process.
-    mutex?.Dispose();
+    mutex.Dispose();
 }
