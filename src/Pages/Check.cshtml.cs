@@ -55,8 +55,7 @@ public class CheckModel(MicrosoftApi api, CurrentTenant current, PermissionRepai
         // Compared with false so that an unknown (null) answer does not add a missing entry.
         if (await repair.SharePointGrantedAsync() == false)
             MissingScopes.Add("SharePoint AllSites.FullControl");
-        // claims is used above without a null check, so the ?. here adds nothing; wids may still
-        // be absent.
+        // claims is null when the token can't be read, and wids may be absent.
         var wids = claims?["wids"] as JsonArray;
         // Unknown role ids are shown with their raw id; duplicates collapse to one line.
         Roles = (wids is null ? [] : wids.Select(w => w?.GetValue<string>() ?? "")).Select(w => RoleNames.TryGetValue(w, out var f) ? f() : T("other role ({0})", w)).Distinct().ToList();

@@ -38,7 +38,7 @@ public class FixModel(PermissionRepair repair, CurrentTenant current) : AppPageM
             for (var attempt = 0; attempt < 10 && !caughtUp; attempt++)
             {
                 await Task.Delay(TimeSpan.FromSeconds(3));
-                caughtUp = (await repair.CheckAsync()).Item1.Count == 0;
+                caughtUp = (await repair.CheckAsync()).Missing.Count == 0;
             }
             // Either way the engineer is sent back; a slow catch-up only changes the wording.
             if (caughtUp)

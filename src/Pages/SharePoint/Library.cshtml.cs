@@ -114,7 +114,7 @@ public class LibraryModel : AppPageModel
                 await _sharePoint.GrantAsync(url, library, login, label, level);
                 return Tr.T("{0} has {1} access to {2}.", label, LevelText(level), library.Title);
             },
-            () => (IActionResult)RedirectToPage(new { url, list }),
+            () => RedirectToPage(new { url, list }),
             () => ShowAsync(list));
     }
 
@@ -129,7 +129,7 @@ public class LibraryModel : AppPageModel
                 await _sharePoint.RemoveAsync(url, library, principalId, label);
                 return Tr.T("{0} no longer has access to {1}.", label, library.Title);
             },
-            () => (IActionResult)RedirectToPage(new { url, list }),
+            () => RedirectToPage(new { url, list }),
             () => ShowAsync(list));
     }
 
@@ -144,7 +144,7 @@ public class LibraryModel : AppPageModel
                 await _sharePoint.InheritAsync(url, library);
                 return Tr.T("{0} uses the site's permissions again.", library.Title);
             },
-            () => (IActionResult)RedirectToPage(new { url, list }),
+            () => RedirectToPage(new { url, list }),
             () => ShowAsync(list));
     }
 

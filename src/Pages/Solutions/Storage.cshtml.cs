@@ -62,10 +62,10 @@ public class StorageModel : AppPageModel
         BigMb = big is { } size && BigSizes.Contains(size) ? size : null;
 
         // Work already under way on this site.
-        var auth = current.Require();
+        var tenantId = current.Require();
         // An explicit job id wins; otherwise a cleanup still running on this site takes the page
         // over, so reopening the site shows its progress.
-        Job = jobs.Find<CleanupJob>(job, auth) ?? (SiteUrl == null ? null : jobs.Running<CleanupJob>(auth, SiteUrl));
+        Job = jobs.Find<CleanupJob>(job, tenantId) ?? (SiteUrl == null ? null : jobs.Running<CleanupJob>(tenantId, SiteUrl));
         if (Job != null)
             return Page();
 
@@ -77,11 +77,11 @@ public class StorageModel : AppPageModel
 
         if (BigMb is { } mb)
         {
-            Scan = jobs.Find<ScanJob>(scan, auth);
+            Scan = jobs.Find<ScanJob>(scan, tenantId);
             // A missing scan, or one for a different size, starts a new search and redirects with
             // its id, so a refresh polls the same scan instead of starting another.
             if (Scan == null || Scan.MinSizeMb != mb)
-                return RedirectToPage(new { site = SiteUrl, big = mb, scan = jobs.StartSearch(auth, SiteUrl, mb).Id });
+                return RedirectToPage(new { site = SiteUrl, big = mb, scan = jobs.StartSearch(tenantId, SiteUrl, mb).Id });
 
             // While the scan runs, Result and Error are both empty and the page shows progress
             // only.
@@ -91,8 +91,8 @@ public class StorageModel : AppPageModel
                 Scanned = seen;
                 Truncated = cut;
             }
-            else if (Scan.Error is { } stoppedDead)
-                Error = stoppedDead;
+            else if (Scan.Error is { } searchError)
+                Error = searchError;
 
             LibraryTitle = Tr.T("Files larger than {0} MB on this site", mb);
             return Page();
@@ -110,21 +110,21 @@ public class StorageModel : AppPageModel
             return Page();
         }
 
-        Scan = jobs.Find<ScanJob>(scan, auth);
+        Scan = jobs.Find<ScanJob>(scan, tenantId);
         // The scan must be for the chosen library; a scan id carried over from another library
         // starts a fresh scan.
         if (Scan == null || Scan.ListId != ListId)
-            return RedirectToPage(new { site = SiteUrl, list = ListId, scan = jobs.StartScan(auth, SiteUrl, ListId).Id });
+            return RedirectToPage(new { site = SiteUrl, list = ListId, scan = jobs.StartScan(tenantId, SiteUrl, ListId).Id });
 
-        if (Scan.Result is var (msFound, msSeen, msCut))
+        if (Scan.Result is var (libraryFiles, libraryScanned, libraryTruncated))
         {
-            Files = msFound;
-            Scanned = msSeen;
-            Truncated = msCut;
+            Files = libraryFiles;
+            Scanned = libraryScanned;
+            Truncated = libraryTruncated;
         }
-        else if (Scan.Error is { } stopped)
+        else if (Scan.Error is { } scanError)
         {
-            Error = stopped;
+            Error = scanError;
         }
         LibraryTitle = Scan.Library;
         return Page();

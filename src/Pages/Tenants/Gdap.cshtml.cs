@@ -107,11 +107,11 @@ public class GdapModel(TenantStore tenants, CurrentTenant current, GdapRequests 
         var job = jobs.Start(partner.TenantId, pending.Count, "finish", async (services, job) =>
         {
             var work = services.GetRequiredService<GdapRequests>();
-            var groups = services.GetRequiredService<GdapAssign>();
+            var gdapAssign = services.GetRequiredService<GdapAssign>();
             var group = partner.DefaultGroupId is { } groupId
-                ? (groupId, partner.DefaultGroupName ?? groupId, false)
-                : await groups.GroupAsync(null);
-            job.GroupName = group.Item2;
+                ? (Id: groupId, Name: partner.DefaultGroupName ?? groupId, New: false)
+                : await gdapAssign.GroupAsync(null);
+            job.GroupName = group.Name;
             var relationships = await work.RelationshipsAsync();
             foreach (var customer in pending)
             {
@@ -128,7 +128,7 @@ public class GdapModel(TenantStore tenants, CurrentTenant current, GdapRequests 
             }
             // You join once, when at least one customer's roles are on the group.
             if (job.Rows.Any(r => r.Kind == GroupRoleJob.Outcome.Given))
-                await groups.JoinAsync(group.Item1, group.Item2, T("{0} customers", job.Rows.Count));
+                await gdapAssign.JoinAsync(group.Id, group.Name, T("{0} customers", job.Rows.Count));
             job.Current = "";
         });
         return Back(partner.TenantId, job.Id);

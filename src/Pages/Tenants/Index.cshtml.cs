@@ -215,7 +215,7 @@ public class IndexModel(TenantStore tenants,
             // Checks first whether the permission to read GDAP relationships
             // is missing: if it hasn't been approved yet, asks for approval
             // again; otherwise repairs it before importing.
-            var (missing, already) = await repair.CheckAsync();
+            var (missing, consented) = await repair.CheckAsync();
             // Only the missing GDAP read permission stops the import; other missing permissions
             // are left to the directory call to fail on.
             if (missing.Contains("DelegatedAdminRelationship.Read.All"))
@@ -223,7 +223,7 @@ public class IndexModel(TenantStore tenants,
                 // When consent was not yet asked for, the user is sent to the consent prompt and
                 // the import is not attempted; the flash asks them to press Import again
                 // afterwards.
-                if (!already)
+                if (!consented)
                 {
                     Flash = Tr.T("Approve once more, then click Import Partner Center customers again.");
                     return Redirect($"/signin/{partner.TenantId}?prompt=consent&returnUrl=%2FTenants");

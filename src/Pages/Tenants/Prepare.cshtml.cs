@@ -139,9 +139,9 @@ public class PrepareModel(TenantStore tenants, CurrentTenant current, TokenStore
     private async Task<IActionResult?> ReadyPartnerAsync(TenantEntry partner, string back)
     {
         current.UseForThisRequest(partner.TenantId);
-        // Item2 false means the partner's consent is missing; after the consent sign-in, returnUrl
+        // Consented false means the partner's consent is missing; after the consent sign-in, returnUrl
         // brings the user back to this same page.
-        if (!(await repair.CheckAsync()).Item2)
+        if (!(await repair.CheckAsync()).Consented)
             return Redirect("/signin/" + partner.TenantId + "?prompt=consent&returnUrl=" + Uri.EscapeDataString(back));
         await repair.RepairAsync();
         return null;

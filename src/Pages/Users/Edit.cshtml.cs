@@ -183,8 +183,7 @@ public class EditModel : AppPageModel
             return RedirectToPage(new { id = Id });
         }
         else chosen = ownPassword.Trim();
-        // The user is read before ChangeAsync, so a failing read here throws outside its error
-        // handling. The same holds in the other post handlers.
+        // The user is read before ChangeAsync; a failing read comes back as the page's error message, as in every post.
         var user = await _directory.UserAsync(Id!);
         return await ChangeAsync(
             async () =>
