@@ -19,45 +19,45 @@ namespace MicrosoftCloud;
 /// </summary>
 public static class Gdap
 {
-    private const string P = Graph.Prefix + "/tenantRelationships";
+    private const string RelationshipsPrefix = Graph.Prefix + "/tenantRelationships";
     private const string ReadScopes = "DelegatedAdminRelationship.Read.All DelegatedAdminRelationship.ReadWrite.All";
     private const string WriteScopes = "DelegatedAdminRelationship.ReadWrite.All";
     private static readonly string[] AutoExtendValues = ["PT0S", "P0D", "P180D"];
 
     public static void Map(WebApplication app)
     {
-        app.MapGet(P + "/delegatedAdminRelationships", (HttpContext ctx) => Graph.Run(ctx, ReadScopes, c =>
+        app.MapGet(RelationshipsPrefix + "/delegatedAdminRelationships", (HttpContext ctx) => Graph.Run(ctx, ReadScopes, c =>
             Graph.List(ctx, Mine(c).Select(r => Json(c.Cloud, r)), directory: false)));
-        app.MapGet(P + "/delegatedAdminRelationships/{id}", (HttpContext ctx, string id) => Graph.Run(ctx, ReadScopes, c =>
+        app.MapGet(RelationshipsPrefix + "/delegatedAdminRelationships/{id}", (HttpContext ctx, string id) => Graph.Run(ctx, ReadScopes, c =>
             Graph.Ok(Query.Select(ctx, Json(c.Cloud, Relationship(c, id))))));
-        app.MapPost(P + "/delegatedAdminRelationships", async (HttpContext ctx) =>
+        app.MapPost(RelationshipsPrefix + "/delegatedAdminRelationships", async (HttpContext ctx) =>
         {
             var body = await Graph.ReadBody(ctx);
             return Graph.Run(ctx, WriteScopes, c => Create(c, body));
         });
-        app.MapMethods(P + "/delegatedAdminRelationships/{id}", ["PATCH"], async (HttpContext ctx, string id) =>
+        app.MapMethods(RelationshipsPrefix + "/delegatedAdminRelationships/{id}", ["PATCH"], async (HttpContext ctx, string id) =>
         {
             var body = await Graph.ReadBody(ctx);
             return Graph.Run(ctx, WriteScopes, c => Update(ctx, c, Relationship(c, id), body));
         });
-        app.MapPost(P + "/delegatedAdminRelationships/{id}/requests", async (HttpContext ctx, string id) =>
+        app.MapPost(RelationshipsPrefix + "/delegatedAdminRelationships/{id}/requests", async (HttpContext ctx, string id) =>
         {
             var body = await Graph.ReadBody(ctx);
             return Graph.Run(ctx, WriteScopes, c => Lock(Relationship(c, id), body.Get("action")));
         });
-        app.MapGet(P + "/delegatedAdminRelationships/{id}/accessAssignments", (HttpContext ctx, string id) => Graph.Run(ctx, ReadScopes, c =>
+        app.MapGet(RelationshipsPrefix + "/delegatedAdminRelationships/{id}/accessAssignments", (HttpContext ctx, string id) => Graph.Run(ctx, ReadScopes, c =>
             Graph.List(ctx, Relationship(c, id).Assignments.Select(AssignmentJson), directory: false)));
-        app.MapPost(P + "/delegatedAdminRelationships/{id}/accessAssignments", async (HttpContext ctx, string id) =>
+        app.MapPost(RelationshipsPrefix + "/delegatedAdminRelationships/{id}/accessAssignments", async (HttpContext ctx, string id) =>
         {
             var body = await Graph.ReadBody(ctx);
             return Graph.Run(ctx, WriteScopes, c => Assign(c, Relationship(c, id), body));
         });
-        app.MapMethods(P + "/delegatedAdminRelationships/{id}/accessAssignments/{assignmentId}", ["PATCH"], async (HttpContext ctx, string id, string assignmentId) =>
+        app.MapMethods(RelationshipsPrefix + "/delegatedAdminRelationships/{id}/accessAssignments/{assignmentId}", ["PATCH"], async (HttpContext ctx, string id, string assignmentId) =>
         {
             var body = await Graph.ReadBody(ctx);
             return Graph.Run(ctx, WriteScopes, c => Reassign(ctx, Relationship(c, id), assignmentId, body));
         });
-        app.MapGet(P + "/delegatedAdminCustomers", (HttpContext ctx) => Graph.Run(ctx, ReadScopes, c =>
+        app.MapGet(RelationshipsPrefix + "/delegatedAdminCustomers", (HttpContext ctx) => Graph.Run(ctx, ReadScopes, c =>
             Graph.List(ctx, Mine(c).Where(r => r.Status == "active").Select(r => r.CustomerTenantId).Distinct(StringComparer.OrdinalIgnoreCase)
                 .Select(id => new JsonObject { ["id"] = id, ["tenantId"] = id, ["displayName"] = c.Cloud.Tenant(id)?.Name ?? "" }), directory: false)));
         // The account's own groups, transitively, as the GDAP checks read them.

@@ -13,7 +13,7 @@ namespace MicrosoftCloud;
 /// </summary>
 public static class GraphDirectory
 {
-    private const string P = Graph.Prefix;
+    private const string Prefix = Graph.Prefix;
     private const string UserWrite = "User.ReadWrite.All Directory.ReadWrite.All";
     private const string GroupWrite = "Group.ReadWrite.All Directory.ReadWrite.All";
     private const string MemberWrite = "GroupMember.ReadWrite.All " + GroupWrite;
@@ -24,14 +24,14 @@ public static class GraphDirectory
 
     public static void Map(WebApplication app)
     {
-        app.MapGet(P + "/users/{id}", (HttpContext ctx, string id) => Graph.Run(ctx, Graph.UserScopes, c => Graph.Ok(Query.Select(ctx, UserJson(c.Tenant, User(c, id))))));
-        app.MapPost(P + "/users", async (HttpContext ctx) => { var body = await Graph.ReadBody(ctx); return Graph.Run(ctx, UserWrite, c => CreateUser(c, body)); });
-        app.MapMethods(P + "/users/{id}", ["PATCH"], async (HttpContext ctx, string id) =>
+        app.MapGet(Prefix + "/users/{id}", (HttpContext ctx, string id) => Graph.Run(ctx, Graph.UserScopes, c => Graph.Ok(Query.Select(ctx, UserJson(c.Tenant, User(c, id))))));
+        app.MapPost(Prefix + "/users", async (HttpContext ctx) => { var body = await Graph.ReadBody(ctx); return Graph.Run(ctx, UserWrite, c => CreateUser(c, body)); });
+        app.MapMethods(Prefix + "/users/{id}", ["PATCH"], async (HttpContext ctx, string id) =>
         {
             var body = await Graph.ReadBody(ctx);
             return Graph.Run(ctx, UserWrite + (body?["passwordProfile"] is null ? "" : " User-PasswordProfile.ReadWrite.All"), c => UpdateUser(c, User(c, id), body));
         });
-        app.MapDelete(P + "/users/{id}", (HttpContext ctx, string id) => Graph.Run(ctx, "User.DeleteRestore.All " + UserWrite, c =>
+        app.MapDelete(Prefix + "/users/{id}", (HttpContext ctx, string id) => Graph.Run(ctx, "User.DeleteRestore.All " + UserWrite, c =>
         {
             c.RequireRole(UserAdmins);
             var u = User(c, id);
@@ -40,32 +40,32 @@ public static class GraphDirectory
             foreach (var r in c.Tenant.Roles) r.Members.Remove(u.Id);
             return Results.NoContent();
         }));
-        app.MapPost(P + "/users/{id}/revokeSignInSessions", (HttpContext ctx, string id) => Graph.Run(ctx, "User.RevokeSessions.All " + UserWrite, c =>
+        app.MapPost(Prefix + "/users/{id}/revokeSignInSessions", (HttpContext ctx, string id) => Graph.Run(ctx, "User.RevokeSessions.All " + UserWrite, c =>
         {
             c.RequireRole([.. UserAdmins, .. MethodAdmins]);
             User(c, id).SessionsValidFrom = DateTimeOffset.UtcNow;
             return Graph.Ok(new JsonObject { ["value"] = true });
         }));
-        app.MapPost(P + "/users/{id}/assignLicense", async (HttpContext ctx, string id) =>
+        app.MapPost(Prefix + "/users/{id}/assignLicense", async (HttpContext ctx, string id) =>
         {
             var body = await Graph.ReadBody(ctx);
             return Graph.Run(ctx, "LicenseAssignment.ReadWrite.All " + UserWrite, c => AssignLicense(c, User(c, id), body));
         });
-        app.MapGet(P + "/users/{id}/licenseDetails", (HttpContext ctx, string id) => Graph.Run(ctx, "LicenseAssignment.Read.All " + Graph.UserScopes, c =>
+        app.MapGet(Prefix + "/users/{id}/licenseDetails", (HttpContext ctx, string id) => Graph.Run(ctx, "LicenseAssignment.Read.All " + Graph.UserScopes, c =>
             Graph.List(ctx, User(c, id).AssignedLicenses.Select(s => c.Tenant.Skus.FirstOrDefault(k => k.SkuId.Equals(s, StringComparison.OrdinalIgnoreCase)))
                 .OfType<Sku>().Select(s => new JsonObject
                 {
                     ["id"] = s.SkuId, ["skuId"] = s.SkuId, ["skuPartNumber"] = s.PartNumber,
                     ["servicePlans"] = Graph.SkuJson(c.Tenant, s)["servicePlans"]!.DeepClone(),
                 }), directory: false)));
-        app.MapGet(P + "/users/{id}/memberOf", (HttpContext ctx, string id) => Graph.Run(ctx, Graph.UserScopes, c => Graph.List(ctx, MemberOf(c.Tenant, User(c, id).Id, transitive: false))));
-        app.MapGet(P + "/users/{id}/transitiveMemberOf", (HttpContext ctx, string id) => Graph.Run(ctx, Graph.UserScopes, c => Graph.List(ctx, MemberOf(c.Tenant, User(c, id).Id, transitive: true))));
-        app.MapGet(P + "/users/{id}/authentication/methods", (HttpContext ctx, string id) => Graph.Run(ctx, Graph.MethodScopes, c =>
+        app.MapGet(Prefix + "/users/{id}/memberOf", (HttpContext ctx, string id) => Graph.Run(ctx, Graph.UserScopes, c => Graph.List(ctx, MemberOf(c.Tenant, User(c, id).Id, transitive: false))));
+        app.MapGet(Prefix + "/users/{id}/transitiveMemberOf", (HttpContext ctx, string id) => Graph.Run(ctx, Graph.UserScopes, c => Graph.List(ctx, MemberOf(c.Tenant, User(c, id).Id, transitive: true))));
+        app.MapGet(Prefix + "/users/{id}/authentication/methods", (HttpContext ctx, string id) => Graph.Run(ctx, Graph.MethodScopes, c =>
         {
             c.RequireRole([.. MethodAdmins, "f2ef992c-3afb-46b9-b7cf-a126ee74c451"]);
             return Graph.List(ctx, Graph.Methods(User(c, id)), directory: false);
         }));
-        app.MapDelete(P + "/users/{id}/authentication/{collection}/{methodId}", (HttpContext ctx, string id, string collection, string methodId) =>
+        app.MapDelete(Prefix + "/users/{id}/authentication/{collection}/{methodId}", (HttpContext ctx, string id, string collection, string methodId) =>
             Graph.Run(ctx, "UserAuthenticationMethod.ReadWrite.All", c =>
             {
                 c.RequireRole(MethodAdmins);
@@ -76,9 +76,9 @@ public static class GraphDirectory
                 return Results.NoContent();
             }));
 
-        app.MapGet(P + "/groups/{id}", (HttpContext ctx, string id) => Graph.Run(ctx, Graph.GroupScopes, c => Graph.Ok(Query.Select(ctx, Graph.GroupJson(c.Tenant, Group(c, id))))));
-        app.MapPost(P + "/groups", async (HttpContext ctx) => { var body = await Graph.ReadBody(ctx); return Graph.Run(ctx, "Group.Create " + GroupWrite, c => CreateGroup(c, body)); });
-        app.MapMethods(P + "/groups/{id}", ["PATCH"], async (HttpContext ctx, string id) =>
+        app.MapGet(Prefix + "/groups/{id}", (HttpContext ctx, string id) => Graph.Run(ctx, Graph.GroupScopes, c => Graph.Ok(Query.Select(ctx, Graph.GroupJson(c.Tenant, Group(c, id))))));
+        app.MapPost(Prefix + "/groups", async (HttpContext ctx) => { var body = await Graph.ReadBody(ctx); return Graph.Run(ctx, "Group.Create " + GroupWrite, c => CreateGroup(c, body)); });
+        app.MapMethods(Prefix + "/groups/{id}", ["PATCH"], async (HttpContext ctx, string id) =>
         {
             var body = await Graph.ReadBody(ctx);
             return Graph.Run(ctx, GroupWrite, c =>
@@ -91,7 +91,7 @@ public static class GraphDirectory
                 return Results.NoContent();
             });
         });
-        app.MapDelete(P + "/groups/{id}", (HttpContext ctx, string id) => Graph.Run(ctx, GroupWrite, c =>
+        app.MapDelete(Prefix + "/groups/{id}", (HttpContext ctx, string id) => Graph.Run(ctx, GroupWrite, c =>
         {
             var g = Group(c, id);
             RequireGroupAdminOrOwner(c, g);
@@ -99,9 +99,9 @@ public static class GraphDirectory
             foreach (var other in c.Tenant.Groups) other.Members.Remove(g.Id);
             return Results.NoContent();
         }));
-        app.MapGet(P + "/groups/{id}/{relation:regex(^(members|owners)$)}", (HttpContext ctx, string id, string relation) => Graph.Run(ctx, Graph.GroupScopes, c =>
+        app.MapGet(Prefix + "/groups/{id}/{relation:regex(^(members|owners)$)}", (HttpContext ctx, string id, string relation) => Graph.Run(ctx, Graph.GroupScopes, c =>
             Graph.List(ctx, Relation(Group(c, id), relation).Select(m => Graph.DirectoryObject(c.Tenant, m)).OfType<JsonObject>())));
-        app.MapPost(P + "/groups/{id}/{relation:regex(^(members|owners)$)}/$ref", async (HttpContext ctx, string id, string relation) =>
+        app.MapPost(Prefix + "/groups/{id}/{relation:regex(^(members|owners)$)}/$ref", async (HttpContext ctx, string id, string relation) =>
         {
             var body = await Graph.ReadBody(ctx);
             return Graph.Run(ctx, MemberWrite, c =>
@@ -118,7 +118,7 @@ public static class GraphDirectory
                 return Results.NoContent();
             });
         });
-        app.MapDelete(P + "/groups/{id}/{relation:regex(^(members|owners)$)}/{objectId}/$ref", (HttpContext ctx, string id, string relation, string objectId) =>
+        app.MapDelete(Prefix + "/groups/{id}/{relation:regex(^(members|owners)$)}/{objectId}/$ref", (HttpContext ctx, string id, string relation, string objectId) =>
             Graph.Run(ctx, MemberWrite, c =>
             {
                 var g = Group(c, id);

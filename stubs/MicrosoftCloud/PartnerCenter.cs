@@ -14,7 +14,7 @@ namespace MicrosoftCloud;
 /// </summary>
 public static class PartnerCenter
 {
-    private const string P = "/api.partnercenter.microsoft.com/v1";
+    private const string Prefix = "/api.partnercenter.microsoft.com/v1";
 
     /// <summary>The most customers one page holds here (Partner Center allows more), so a few customers already span pages.</summary>
     public const int PageSize = 3;
@@ -25,8 +25,8 @@ public static class PartnerCenter
 
     public static void Map(WebApplication app)
     {
-        app.MapGet(P + "/customers", (HttpContext ctx, int? size) => Run(ctx, c => Customers(ctx, c, size ?? 500)));
-        app.MapGet(P + "/customers/{id}/subscriptions", (HttpContext ctx, string id) => Run(ctx, c =>
+        app.MapGet(Prefix + "/customers", (HttpContext ctx, int? size) => Run(ctx, c => Customers(ctx, c, size ?? 500)));
+        app.MapGet(Prefix + "/customers/{id}/subscriptions", (HttpContext ctx, string id) => Run(ctx, c =>
         {
             var subscriptions = Customer(c, id).Subscriptions.Select(s => new JsonObject
             {
@@ -42,7 +42,7 @@ public static class PartnerCenter
                 ["attributes"] = new JsonObject { ["objectType"] = "Collection" },
             });
         }));
-        app.MapPost(P + "/customers/{id}/applicationconsents", async (HttpContext ctx, string id) =>
+        app.MapPost(Prefix + "/customers/{id}/applicationconsents", async (HttpContext ctx, string id) =>
         {
             var body = await Graph.ReadBody(ctx);
             return Run(ctx, c => Consent(c, Customer(c, id), body));

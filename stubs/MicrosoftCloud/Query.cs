@@ -18,11 +18,7 @@ public static partial class Query
     {
         var q = ctx.Request.Query;
         var list = items.ToList();
-        if (q["$filter"].ToString() is { Length: > 0 } filter)
-        {
-            var test = Filter(filter);
-            list = list.Where(test).ToList();
-        }
+        if (q["$filter"].ToString() is { Length: > 0 } filter) list = list.Where(Filter(filter)).ToList();
         if (q["$search"].ToString() is { Length: > 0 } search) list = list.Where(Search(search)).ToList();
         if (q["$orderby"].ToString() is { Length: > 0 } orderby)
         {

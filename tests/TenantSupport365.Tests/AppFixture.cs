@@ -5,7 +5,7 @@ using TenantSupport365.Services;
 
 namespace TenantSupport365.Tests;
 
-/// <summary>The program as it joins itself, on a data folder of its own, without Caddy or tray icon.</summary>
+/// <summary>The whole program, on a data folder of its own, without Caddy or tray icon.</summary>
 public sealed class AppFixture : WebApplicationFactory<Program>
 {
     public static readonly string Data = Directory.CreateTempSubdirectory("ts365-").FullName;

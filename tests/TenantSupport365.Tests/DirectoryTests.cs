@@ -16,9 +16,9 @@ public sealed class DirectoryTests(AppFixture app)
 
     private HttpClient Fabrikam() => app.SignedInAt("fabrikam.nl");
 
-    private Tenant State => app.Cloud.Cloud.Tenant("fabrikam.nl")!;
+    private Tenant FabrikamTenant => app.Cloud.Cloud.Tenant("fabrikam.nl")!;
 
-    private T Read<T>(Func<Tenant, T> read) { lock (app.Cloud.Cloud.Gate) return read(State); }
+    private T Read<T>(Func<Tenant, T> read) { lock (app.Cloud.Cloud.Gate) return read(FabrikamTenant); }
 
     /// <summary>Posts a page's form handler with the page's antiforgery token; the answer after any redirect.</summary>
     private static async Task<(string Path, string Html)> Post(HttpClient client, string page, string handler, params (string, string)[] fields)

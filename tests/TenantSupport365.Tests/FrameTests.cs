@@ -22,7 +22,7 @@ public sealed class FrameTests(AppFixture app)
     static FrameTests()
     {
         File.WriteAllText(Path.Combine(Bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{OpenedFile}'\n");
-        File.SetUnixFileMode(Path.Combine(Bin, "xdg-open"), (UnixFileMode)0b111_101_101);
+        File.SetUnixFileMode(Path.Combine(Bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
         Environment.SetEnvironmentVariable("PATH", Bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
     }
 

@@ -181,7 +181,7 @@ public sealed class GdapTests(AppFixture app) : IDisposable
             Relationship("b", "active", soon, "P180D", ga, CloudAppAdmin),
             Relationship("c", "expired", soon, "PT0S", CloudAppAdmin)]);
         Assert.Equal(new[] { "b", "a" }, terms.Select(t => t.CustomerId));
-        Assert.Equal((false, true, true), (terms[0].Extends, terms[0].GlobalAdmin, terms[0].EndsWithin(60)));
+        Assert.Equal((false, true, true), (terms[0].Extends, terms[0].GlobalAdmin, terms[0].EndsWithin(GdapWatcher.ExpiryWarningDays)));
         Assert.False(terms[1].EndsWithin(1000));
     }
 

@@ -32,10 +32,10 @@ public sealed class LocalAccessTests(AppFixture app)
     [Fact]
     public async Task ACookieOfAnEarlierRunIsRefused()
     {
-        var cookies = app.Services.GetRequiredService<IOptionsMonitor<CookieAuthenticationOptions>>().Get("Cookies");
-        var earlier = new ClaimsPrincipal(new ClaimsIdentity([new Claim(LocalAccess.RunClaim, Guid.NewGuid().ToString("N"))], "Cookies"));
+        var cookies = app.Services.GetRequiredService<IOptionsMonitor<CookieAuthenticationOptions>>().Get(CookieAuthenticationDefaults.AuthenticationScheme);
+        var earlier = new ClaimsPrincipal(new ClaimsIdentity([new Claim(LocalAccess.RunClaim, Guid.NewGuid().ToString("N"))], CookieAuthenticationDefaults.AuthenticationScheme));
         var client = app.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
-        client.DefaultRequestHeaders.Add("Cookie", "ts365.access=" + cookies.TicketDataFormat.Protect(new AuthenticationTicket(earlier, "Cookies")));
+        client.DefaultRequestHeaders.Add("Cookie", "ts365.access=" + cookies.TicketDataFormat.Protect(new AuthenticationTicket(earlier, CookieAuthenticationDefaults.AuthenticationScheme)));
         Assert.Equal("/Locked", (await client.GetAsync("/Tenants")).RequestMessage!.RequestUri!.AbsolutePath);
     }
 

@@ -47,7 +47,7 @@ public sealed class OverviewTests(AppFixture app)
 
         var html = await ReadAsync(client, "/Overview/Security");
 
-        var job = app.Services.GetRequiredService<OverviewJobs>().Latest("security")!;
+        var job = app.Services.GetRequiredService<OverviewJobs>().Latest(TenantSupport365.Pages.Overview.SecurityModel.Kind)!;
         Assert.Equal(readable, job.Results.Keys.Concat(job.Errors.Keys).Distinct().Order().ToList());
         var row = Regex.Match(html, "<tr>(?:(?!</tr>).)*" + Regex.Escape(weak.Label) + ".*?</tr>", RegexOptions.Singleline).Value;
         Assert.Contains("🔴", row);

@@ -5,7 +5,7 @@ using TenantSupport365.Services;
 
 namespace TenantSupport365.Tests;
 
-/// <summary>The rules the jobs rest on, in the first commit's own code.</summary>
+/// <summary>The rules the jobs rest on.</summary>
 [Collection("app")]
 public sealed class RulesTests(AppFixture app)
 {
@@ -21,9 +21,9 @@ public sealed class RulesTests(AppFixture app)
     [Fact]
     public void ALicenceCountsGraceSeatsAsFreeAndReportsTheWorstStateFirst()
     {
-        var short2 = new SkuRow("s", "E3", "E3", Enabled: 5, Warning: 1, Suspended: 0, Used: 8);
-        Assert.Equal((0, 2), (short2.Free, short2.Short));
-        Assert.Contains("2", short2.Status);
+        var twoShort = new SkuRow("s", "E3", "E3", Enabled: 5, Warning: 1, Suspended: 0, Used: 8);
+        Assert.Equal((0, 2), (twoShort.Free, twoShort.Short));
+        Assert.Contains("2", twoShort.Status);
         var grace = new SkuRow("s", "E3", "E3", Enabled: 10, Warning: 2, Suspended: 3, Used: 11);
         Assert.Equal((1, 0), (grace.Free, grace.Short));
         Assert.Contains("grace", grace.Status);

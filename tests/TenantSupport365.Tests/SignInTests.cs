@@ -9,12 +9,12 @@ namespace TenantSupport365.Tests;
 public sealed class SignInTests(AppFixture app) : IDisposable
 {
     private TenantStore Tenants => app.Services.GetRequiredService<TenantStore>();
-    private MicrosoftCloud.Tenant Cloud(string domain) { lock (app.Cloud.Cloud.Gate) return app.Cloud.Cloud.Tenant(domain)!; }
+    private MicrosoftCloud.Tenant CloudTenant(string domain) { lock (app.Cloud.Cloud.Gate) return app.Cloud.Cloud.Tenant(domain)!; }
 
     /// <summary>The customers added through the partner leave the list again.</summary>
     public void Dispose()
     {
-        foreach (var t in Tenants.AllWithHidden().Where(t => t.Via == Cloud("northwindit.nl").Id)) Tenants.Remove(t.TenantId);
+        foreach (var t in Tenants.AllWithHidden().Where(t => t.Via == CloudTenant("northwindit.nl").Id)) Tenants.Remove(t.TenantId);
     }
 
     /// <summary>Posts a page's form handler with the page's antiforgery token; the answer after any redirect.</summary>
@@ -29,9 +29,9 @@ public sealed class SignInTests(AppFixture app) : IDisposable
     private async Task<HttpClient> ThroughPartner(string domain)
     {
         var client = app.SignedInAt("northwindit.nl");
-        var customer = Cloud(domain).Id;
+        var customer = CloudTenant(domain).Id;
         app.Services.GetRequiredService<TokenStore>().Forget(customer);
-        Tenants.Add(customer, domain, via: Cloud("northwindit.nl").Id);
+        Tenants.Add(customer, domain, via: CloudTenant("northwindit.nl").Id);
         await Post(client, "/Tenants", "Select", ("tenantId", customer));
         return client;
     }
@@ -41,7 +41,7 @@ public sealed class SignInTests(AppFixture app) : IDisposable
     {
         var client = app.Browser();
         var found = await (await Post(client, "/Tenants", "Lookup", ("domain", "Tom@Proseware.nl"))).Content.ReadAsStringAsync();
-        var id = Cloud("proseware.nl").Id;
+        var id = CloudTenant("proseware.nl").Id;
         Assert.Contains($"proseware.nl · {id}", found);
 
         var page = await Post(client, "/Tenants", "Add", ("tenantId", id), ("domain", "proseware.nl"));
@@ -50,7 +50,7 @@ public sealed class SignInTests(AppFixture app) : IDisposable
 
         Assert.Equal("/", home.RequestMessage!.RequestUri!.AbsolutePath);
         Assert.Equal("tom@proseware.nl", app.Services.GetRequiredService<TokenStore>().AccountFor(id));
-        Assert.NotNull(Cloud("proseware.nl").AppServicePrincipalId);
+        Assert.NotNull(CloudTenant("proseware.nl").AppServicePrincipalId);
     }
 
     [Fact]
@@ -68,7 +68,7 @@ public sealed class SignInTests(AppFixture app) : IDisposable
     {
         lock (app.Cloud.Cloud.Gate)
         {
-            var grant = Cloud("fabrikam.nl").Grant(MicrosoftCloud.Cloud.GraphAppId)!;
+            var grant = CloudTenant("fabrikam.nl").Grant(MicrosoftCloud.Cloud.GraphAppId)!;
             grant.Scope = grant.Scope.Replace("Policy.Read.All", "");
         }
         var client = app.SignedInAt("fabrikam.nl");
@@ -88,7 +88,7 @@ public sealed class SignInTests(AppFixture app) : IDisposable
     public async Task TheAdminPageListsTheGlobalAdminsAndSignsOneIn()
     {
         var client = await ThroughPartner("adatumzorg.nl");
-        var id = Cloud("adatumzorg.nl").Id;
+        var id = CloudTenant("adatumzorg.nl").Id;
         // The partner's SharePoint token, refused there, is cached before the customer's own admin signs in.
         Assert.Contains("Microsoft doesn&#x27;t let partner accounts (GDAP) into the SharePoint sites", await client.GetStringAsync("/Check"));
         var admin = await client.GetStringAsync("/Tenants/Admin/" + id);
@@ -110,7 +110,7 @@ public sealed class SignInTests(AppFixture app) : IDisposable
     public async Task ForgettingASignInMakesTheNextPageAskForANewOne()
     {
         var client = app.SignedInAt("fabrikam.nl");
-        await Post(client, "/Tenants", "Forget", ("tenantId", Cloud("fabrikam.nl").Id));
+        await Post(client, "/Tenants", "Forget", ("tenantId", CloudTenant("fabrikam.nl").Id));
         var next = await client.GetAsync("/Check");
         Assert.EndsWith("/oauth2/v2.0/authorize", next.RequestMessage!.RequestUri!.AbsolutePath);
         Assert.Contains("Pick an account", await next.Content.ReadAsStringAsync());
@@ -120,7 +120,7 @@ public sealed class SignInTests(AppFixture app) : IDisposable
     public async Task ASignInGoesBackOnlyToAPageOfTheProgram()
     {
         var client = app.SignedInAt("fabrikam.nl");
-        var page = await client.GetAsync($"/signin/{Cloud("fabrikam.nl").Id}?prompt=select_account&returnUrl=/%5Cevil.example/Users");
+        var page = await client.GetAsync($"/signin/{CloudTenant("fabrikam.nl").Id}?prompt=select_account&returnUrl=/%5Cevil.example/Users");
         var back = await AppFixture.AnswerAsync(client, page, "frank@fabrikam.nl");
         Assert.Equal("http://localhost/", back.RequestMessage!.RequestUri!.ToString());
     }
@@ -129,7 +129,7 @@ public sealed class SignInTests(AppFixture app) : IDisposable
     public async Task ADeclinedConsentLandsOnSignInProblem()
     {
         var client = app.Browser();
-        var page = await client.GetAsync($"/signin/{Cloud("fabrikam.nl").Id}?prompt=consent");
+        var page = await client.GetAsync($"/signin/{CloudTenant("fabrikam.nl").Id}?prompt=consent");
         var problem = await AppFixture.AnswerAsync(client, page, "frank@fabrikam.nl", consent: "no");
         Assert.Equal("/SignInProblem", problem.RequestMessage!.RequestUri!.AbsolutePath);
         Assert.Contains("AADSTS65004", await problem.Content.ReadAsStringAsync());
@@ -155,7 +155,7 @@ public sealed class SignInTests(AppFixture app) : IDisposable
     public async Task ACustomerThatBlocksPartnersOrLacksTheAppGoesToPrepare(string domain, string reason)
     {
         var page = await (await ThroughPartner(domain)).GetAsync("/Check");
-        Assert.Equal($"/Tenants/Prepare?tenantId={Cloud(domain).Id}&reason={reason}", page.RequestMessage!.RequestUri!.PathAndQuery);
+        Assert.Equal($"/Tenants/Prepare?tenantId={CloudTenant(domain).Id}&reason={reason}", page.RequestMessage!.RequestUri!.PathAndQuery);
     }
 
     [Fact]
